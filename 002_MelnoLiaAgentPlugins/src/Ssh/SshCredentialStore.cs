@@ -1,0 +1,104 @@
+using System.Text.Json;
+using MelnoLia.Agent.Core;
+using MelnoLia.Agent.Core.Security;
+
+namespace MelnoLia.Agent.Plugins.Ssh;
+
+public sealed class SshCredentialStore
+{
+    private const string SchemaVersion = "1";
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+
+    private readonly string _path;
+    private readonly CredentialProtector _protector;
+    private readonly object _gate = new();
+
+    public SshCredentialStore(string path, CredentialProtector protector)
+    {
+        _path = path;
+        _protector = protector;
+        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+        if (!File.Exists(_path)) Save(new Document());
+    }
+
+    public static string DefaultPath => Path.Combine(AgentPaths.DataDirectory, "ssh", "credentials.json");
+
+    public IReadOnlyList<string> ListHosts()
+    {
+        lock (_gate) return Load().Entries.Select(e => e.Host).ToList();
+    }
+
+    public SshCredential? Get(string host)
+    {
+        lock (_gate)
+        {
+            var entry = Load().Entries.FirstOrDefault(e => string.Equals(e.Host, host, StringComparison.OrdinalIgnoreCase));
+            if (entry is null) return null;
+            string? pwd = null;
+            if (!string.IsNullOrEmpty(entry.EncryptedPassword))
+            {
+                if (_protector.TryUnprotect("ssh.password", entry.EncryptedPassword, out var plain))
+                    pwd = plain;
+            }
+            return new SshCredential(entry.Host, pwd, entry.KeyPath);
+        }
+    }
+
+    public void Save(SshCredential credential)
+    {
+        if (string.IsNullOrWhiteSpace(credential.Host)) throw new ArgumentException("Host cannot be empty", nameof(credential));
+        lock (_gate)
+        {
+            var doc = Load();
+            doc.Entries.RemoveAll(e => string.Equals(e.Host, credential.Host, StringComparison.OrdinalIgnoreCase));
+            doc.Entries.Add(new Entry
+            {
+                Host = credential.Host,
+                EncryptedPassword = string.IsNullOrEmpty(credential.Password)
+                    ? null
+                    : _protector.Protect("ssh.password", credential.Password!),
+                KeyPath = credential.KeyPath
+            });
+            Save(doc);
+        }
+    }
+
+    public bool Delete(string host)
+    {
+        lock (_gate)
+        {
+            var doc = Load();
+            var removed = doc.Entries.RemoveAll(e => string.Equals(e.Host, host, StringComparison.OrdinalIgnoreCase));
+            if (removed > 0) Save(doc);
+            return removed > 0;
+        }
+    }
+
+    private Document Load()
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<Document>(File.ReadAllText(_path)) ?? new Document();
+        }
+        catch { return new Document(); }
+    }
+
+    private void Save(Document doc)
+    {
+        doc.Schema = SchemaVersion;
+        File.WriteAllText(_path, JsonSerializer.Serialize(doc, JsonOptions));
+    }
+
+    private sealed class Document
+    {
+        public string Schema { get; set; } = SchemaVersion;
+        public List<Entry> Entries { get; set; } = new();
+    }
+
+    private sealed class Entry
+    {
+        public string Host { get; set; } = string.Empty;
+        public string? EncryptedPassword { get; set; }
+        public string? KeyPath { get; set; }
+    }
+}
