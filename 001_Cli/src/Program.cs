@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using MelnoLia.Agent.Cli;
 using MelnoLia.Agent.Core;
 
 // MelnoLia agent CLI — talks to melnolia-agentd over its local socket

@@ -22,3 +22,71 @@ public sealed record ProcessRunResult(int ExitCode, string Stdout, string Stderr
     /// <summary>True when the process exited cleanly without hitting the timeout.</summary>
     public bool Success => ExitCode == 0 && !TimedOut;
 }
+
+/// <summary>
+/// Runs a real child process: argument list (no shell), working directory, extra environment,
+/// optional stdin, per-line stdout/stderr callbacks. A timeout or a cancellation kills the whole
+/// process tree; a timeout is reported through <see cref="ProcessRunResult.TimedOut"/>, a
+/// cancellation by throwing <see cref="OperationCanceledException"/>.
+/// </summary>
+public sealed class ProcessRunner : IProcessRunner
+{
+    public async Task<ProcessRunResult> RunAsync(ProcessRunRequest request, CancellationToken cancellationToken)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo(request.FileName)
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            RedirectStandardInput = request.StandardInput is not null,
+            UseShellExecute = false,
+        };
+        foreach (var arg in request.Arguments) psi.ArgumentList.Add(arg);
+        if (request.WorkingDirectory is not null) psi.WorkingDirectory = request.WorkingDirectory;
+        if (request.Environment is not null)
+        {
+            foreach (var (key, value) in request.Environment) psi.Environment[key] = value;
+        }
+
+        using var process = new System.Diagnostics.Process { StartInfo = psi };
+        var stdout = new System.Text.StringBuilder();
+        var stderr = new System.Text.StringBuilder();
+        process.Start();
+
+        var readOut = PumpAsync(process.StandardOutput, stdout, request.OnStdout);
+        var readErr = PumpAsync(process.StandardError, stderr, request.OnStderr);
+        if (request.StandardInput is not null)
+        {
+            try
+            {
+                await process.StandardInput.WriteAsync(request.StandardInput).ConfigureAwait(false);
+                process.StandardInput.Close();
+            }
+            catch (IOException) { /* the child closed stdin early */ }
+        }
+
+        using var timeout = request.Timeout is { } t ? new CancellationTokenSource(t) : new CancellationTokenSource();
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
+        try
+        {
+            await process.WaitForExitAsync(linked.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch { /* already gone */ }
+            await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
+            cancellationToken.ThrowIfCancellationRequested();
+        }
+
+        await Task.WhenAll(readOut, readErr).ConfigureAwait(false);
+        return new ProcessRunResult(process.ExitCode, stdout.ToString(), stderr.ToString(), timeout.IsCancellationRequested);
+    }
+
+    private static async Task PumpAsync(StreamReader reader, System.Text.StringBuilder sink, Action<string>? onLine)
+    {
+        while (await reader.ReadLineAsync().ConfigureAwait(false) is { } line)
+        {
+            sink.AppendLine(line);
+            onLine?.Invoke(line);
+        }
+    }
+}
