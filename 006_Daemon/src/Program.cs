@@ -100,12 +100,12 @@ internal class Program
             // The log directory must exist before the file logger is pointed at it.
             Directory.CreateDirectory(AgentPaths.LogDirectory);
 
-            // Files are kept for 10 days and capped at 5 MB each, at Information and above.
+            // The newest 10 files are kept, each capped at 5 MB, at Information and above.
             var fileLogger = new FileLogger(
                 AgentPaths.LogDirectory,
-                fileNamePrefix: "melnolia-agent",
-                retentionDays: 10,
-                maxFileMegabytes: 5,
+                logFilePrefix: "melnolia-agent",
+                maxFileCount: 10,
+                maxFileSizeMB: 5,
                 minimumLevel: LogLevel.Information);
 
             // This removes the providers the default builder adds, so only console, systemd
