@@ -41,8 +41,8 @@ internal sealed class VirshLibvirtConnection : ILibvirtConnection
                 FileName: "virsh",
                 Arguments: args,
                 StandardInput: stdin,
-                StdoutHandler: progress is null ? null : line => progress.Report("stdout:" + line),
-                StderrHandler: progress is null ? null : line => progress.Report("stderr:" + line)),
+                OnStdout: progress is null ? null : line => progress.Report("stdout:" + line),
+                OnStderr: progress is null ? null : line => progress.Report("stderr:" + line)),
             ct).ConfigureAwait(false);
     }
 
@@ -171,8 +171,8 @@ internal sealed class VirshLibvirtConnection : ILibvirtConnection
             new ProcessRunRequest(
                 FileName: "cloud-localds",
                 Arguments: args,
-                StdoutHandler: line => progress.Report("stdout:" + line),
-                StderrHandler: line => progress.Report("stderr:" + line)),
+                OnStdout: line => progress.Report("stdout:" + line),
+                OnStderr: line => progress.Report("stderr:" + line)),
             ct).ConfigureAwait(false);
         if (!result.Success)
         {

@@ -63,19 +63,19 @@ public sealed class VirtAgentPlugin : IAgentPlugin
     {
         // virt.vm.count — total virtual machines (virt.vm.create).
         new QuotaDimension("virt.vm.count", "Virtual machines", "Total KVM virtual machines the package may own at one time.",
-            QuotaUnit.Count, QuotaKind.QuantityCumulative, "virt.vm.create", 10),
+            QuotaUnit.Count, QuotaKind.Count, "virt.vm.create", 10),
         // virt.vm.memory_gib — total RAM across owned VMs (virt.vm.create).
         new QuotaDimension("virt.vm.memory_gib", "VM memory", "Total RAM (GiB) across the package's running virtual machines.",
-            QuotaUnit.Gib, QuotaKind.BoundedSubset, "virt.vm.create", 64),
+            QuotaUnit.Gigabytes, QuotaKind.Size, "virt.vm.create", 64),
         // virt.vm.vcpu_count — total vCPUs across owned VMs (virt.vm.create).
         new QuotaDimension("virt.vm.vcpu_count", "VM vCPUs", "Total vCPUs allocated across the package's virtual machines.",
-            QuotaUnit.Count, QuotaKind.QuantityCumulative, "virt.vm.create", 32),
+            QuotaUnit.Count, QuotaKind.Count, "virt.vm.create", 32),
         // virt.ct.count — total containers (virt.ct.create).
         new QuotaDimension("virt.ct.count", "Containers", "Total LXC system containers the package may own at one time.",
-            QuotaUnit.Count, QuotaKind.QuantityCumulative, "virt.ct.create", 20),
+            QuotaUnit.Count, QuotaKind.Count, "virt.ct.create", 20),
         // virt.storage.size_gib — total guest disk across owned VMs and containers (virt.vm.create).
         new QuotaDimension("virt.storage.size_gib", "Guest disk", "Total provisioned guest disk (GiB) across the package's VMs and containers.",
-            QuotaUnit.Gib, QuotaKind.BoundedSubset, "virt.vm.create", 500),
+            QuotaUnit.Gigabytes, QuotaKind.Size, "virt.vm.create", 500),
     };
 
     public Task InitializeAsync(IPluginContext context, CancellationToken cancellationToken)
