@@ -25,10 +25,10 @@ internal static class HostPackageRunner
             Arguments: new[] { "-W", "-f=${Status}", package },
             WorkingDirectory: null,
             Environment: null,
-            StdinContent: null,
+            StandardInput: null,
             Timeout: null,
-            OnStdoutLine: null,
-            OnStderrLine: null), cancellationToken).ConfigureAwait(false);
+            OnStdout: null,
+            OnStderr: null), cancellationToken).ConfigureAwait(false);
         // An unknown package makes dpkg-query fail, giving false. A package that was removed but
         // left its config files behind has a different status and also counts as not installed.
         return result.Success && result.Stdout.Contains("install ok installed", StringComparison.Ordinal);

@@ -68,10 +68,10 @@ internal sealed class HostPkgInstallHandler : HostHandlerBase
                     Arguments: new[] { "update" },
                     WorkingDirectory: null,
                     Environment: HostPackageRunner.NoninteractiveEnv,
-                    StdinContent: null,
+                    StandardInput: null,
                     Timeout: null,
-                    OnStdoutLine: l => progress.Report($"stdout:{l}"),
-                    OnStderrLine: l => progress.Report($"stderr:{l}")), cancellationToken).ConfigureAwait(false);
+                    OnStdout: l => progress.Report($"stdout:{l}"),
+                    OnStderr: l => progress.Report($"stderr:{l}")), cancellationToken).ConfigureAwait(false);
                 if (!update.Success)
                 {
                     return JobResult.Fail($"apt-get update failed (exit {update.ExitCode}): {update.Stderr}");
@@ -88,10 +88,10 @@ internal sealed class HostPkgInstallHandler : HostHandlerBase
                 Arguments: args,
                 WorkingDirectory: null,
                 Environment: HostPackageRunner.NoninteractiveEnv,
-                StdinContent: null,
+                StandardInput: null,
                 Timeout: null,
-                OnStdoutLine: l => progress.Report($"stdout:{l}"),
-                OnStderrLine: l => progress.Report($"stderr:{l}")), cancellationToken).ConfigureAwait(false);
+                OnStdout: l => progress.Report($"stdout:{l}"),
+                OnStderr: l => progress.Report($"stderr:{l}")), cancellationToken).ConfigureAwait(false);
             if (!result.Success)
             {
                 return JobResult.Fail($"apt-get install failed (exit {result.ExitCode}): {result.Stderr}");

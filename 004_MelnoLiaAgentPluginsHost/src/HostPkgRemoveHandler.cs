@@ -44,10 +44,10 @@ internal sealed class HostPkgRemoveHandler : HostHandlerBase
                 Arguments: args,
                 WorkingDirectory: null,
                 Environment: HostPackageRunner.NoninteractiveEnv,
-                StdinContent: null,
+                StandardInput: null,
                 Timeout: null,
-                OnStdoutLine: l => progress.Report($"stdout:{l}"),
-                OnStderrLine: l => progress.Report($"stderr:{l}")), cancellationToken).ConfigureAwait(false);
+                OnStdout: l => progress.Report($"stdout:{l}"),
+                OnStderr: l => progress.Report($"stderr:{l}")), cancellationToken).ConfigureAwait(false);
             if (!result.Success)
             {
                 return JobResult.Fail($"apt-get {verb} failed (exit {result.ExitCode}): {result.Stderr}");

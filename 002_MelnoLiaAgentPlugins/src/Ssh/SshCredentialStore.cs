@@ -78,7 +78,10 @@ public sealed class SshCredentialStore
     {
         try
         {
-            return JsonSerializer.Deserialize<Document>(File.ReadAllText(_path)) ?? new Document();
+            var text = File.ReadAllText(_path);
+            // CredentialMigrationHelper writes the migrated entries as a bare array.
+            if (text.TrimStart().StartsWith('[')) return new Document { Entries = JsonSerializer.Deserialize<List<Entry>>(text) ?? new() };
+            return JsonSerializer.Deserialize<Document>(text) ?? new Document();
         }
         catch { return new Document(); }
     }
