@@ -53,7 +53,7 @@ public static class HubServiceCollectionExtensions
         {
             // A WebSocket-direct URL can carry a /hubs/ suffix from older installs; strip it so the base is the
             // panel host PanelApiClient appends its API paths to.
-            var raw = sp.GetRequiredService<IOptions<AgentHubOptions>>().Value.ServerUrl?.TrimEnd('/') ?? "https://localhost";
+            var raw = sp.GetRequiredService<IOptions<AgentHubOptions>>().Value.ServerUrl?.TrimEnd('/') is { Length: > 0 } url ? url : "https://localhost";
             // Cuts at the first "/hubs/", so a ServerUrl ending in /hubs/agent keeps only the part
             // before /hubs/.
             var baseAddr = raw.Contains("/hubs/") ? raw[..raw.IndexOf("/hubs/")] : raw;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using MelnoLia.Agent.Core.Hosting;
-using MelnoLia.Agent.Core.Hosting.Package;
 
 namespace MelnoLia.Agent.Hub.BreakGlass;
 

@@ -52,7 +52,7 @@ public static class BreakGlassServiceCollectionExtensions
                 opts.BridgeUrl, new HttpClient(), factory.CreateLogger<BreakGlassBridgeClient>());
 
             var diagnostics = new BreakGlassDiagnostics(
-                isHubConnected: () => hub.IsHubConnected,
+                hubConnected: () => hub.IsHubConnected,
                 lastHubError: () => hub.LastHubError,
                 hubConnectedAtUtc: () => hub.HubConnectedAtUtc,
                 version: AgentHubClient.Version,

@@ -240,17 +240,13 @@ public sealed class JobDispatcher
         {
             var step = orderedSteps[i];
 
-            // Bail at the top of every iteration if the job's
-            // been cancelled.
-            jobCt.ThrowIfCancellationRequested();
-
             // Once a step has failed, every later step is reported Skipped with no log, progress
             // or handler lookup.
             if (aborted)
             {
                 await SafeStepCompletedAsync(connection, jobId, step.StepId,
                     StatusSkipped, "skipped after prior step failed",
-                    jobCt).ConfigureAwait(false);
+                    hostStopping).ConfigureAwait(false);
                 continue;
             }
 
@@ -288,6 +284,8 @@ public sealed class JobDispatcher
             int stepStatus;
             try
             {
+                // A job cancelled before this step starts fails the step as cancelled.
+                jobCt.ThrowIfCancellationRequested();
                 // Disposing at the end of the try stops the keepalive loop. It also cancels log
                 // sends still in flight, before the step-completed call below.
                 await using var progress = new StepProgressAdapter(
@@ -305,7 +303,7 @@ public sealed class JobDispatcher
                 var envelope = new JobEnvelope(
                     JobId: jobId,
                     CapabilityId: step.CapabilityId,
-                    PayloadJson: step.Args ?? "{}",
+                    Body: step.Args ?? "{}",
                     Headers: step.Headers ?? new());
 
                 var result = await handler
@@ -364,14 +362,15 @@ public sealed class JobDispatcher
                 aborted = true;
             }
 
+            // Reports go out on the host token: the job token may be the one just cancelled.
             await SafeStepCompletedAsync(connection, jobId, step.StepId, stepStatus,
-                stepMessage, jobCt).ConfigureAwait(false);
+                stepMessage, hostStopping).ConfigureAwait(false);
         }
 
         // allSucceeded and firstError change together, so success is true exactly when firstError
         // is null.
         await SafeCompleteAsync(connection, jobId, allSucceeded, firstError,
-            jobCt).ConfigureAwait(false);
+            hostStopping).ConfigureAwait(false);
     }
 
     /// <summary>
