@@ -36,7 +36,7 @@ public sealed class HostDetectionTests
             new { pluginName = "pkg", isEnabled = true, packageNames = new[] { "apache2", "nginx" } },
             new { pluginName = "pkg", isEnabled = true, processNames = new[] { comm } },
             new { pluginName = "unit", isEnabled = true, systemdUnits = new[] { "idle.service", "busy.service" } },
-            new { pluginName = "port", isEnabled = true, ports = new[] { new { port, protocol = "udp" }, new { port, protocol = "tcp" } } },
+            new { pluginName = "port", isEnabled = true, ports = new[] { new { port, protocol = "TCP" } } },
             new { pluginName = "proc", isEnabled = true, processNames = new[] { comm } },
             new { pluginName = "image", isEnabled = true, containerImages = new[] { "redis" } },
             new { pluginName = "off", isEnabled = false, packageNames = new[] { "nginx" } },
