@@ -1,0 +1,12 @@
+using System.Text.Json.Serialization;
+
+namespace MelnoLia.Agent.Plugins.ModuleLib;
+
+/// <summary>
+/// The self-update helper's request file: <c>{"version","requestId","requestedAt"}</c>. The
+/// helper reads these exact camelCase names, and its result file echoes <c>requestId</c>.
+/// </summary>
+public sealed record UpdateRequest<TVersion, TRequestId, TRequestedAt>(
+    [property: JsonPropertyName("version")] TVersion Version,
+    [property: JsonPropertyName("requestId")] TRequestId RequestId,
+    [property: JsonPropertyName("requestedAt")] TRequestedAt RequestedAt);
