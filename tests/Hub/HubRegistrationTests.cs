@@ -14,7 +14,7 @@ public sealed class HubRegistrationTests
     [Fact]
     public async Task An_unenrolled_agent_resolves_the_hub_link_and_stops_with_not_enrolled()
     {
-        var builder = Host.CreateEmptyApplicationBuilder(new HostApplicationBuilderSettings());
+        var builder = Microsoft.Extensions.Hosting.Host.CreateEmptyApplicationBuilder(new HostApplicationBuilderSettings());
         builder.Services.AddSingleton<IEventBus, EventBus>();
         builder.Services.AddSingleton<PluginRegistry>();
         builder.Services.AddConfiguredServices(builder.Configuration);

@@ -139,9 +139,10 @@ internal sealed class StepProgressAdapter : IProgress<string>, IAsyncDisposable
     }
 
     /// <summary>
-    /// Splits a <c>"stream: body"</c> line into its stream name and body.
+    /// Splits a <c>"stream:body"</c> line (as the plugins report it; one space after the colon
+    /// is allowed) into its stream name and body.
     /// The prefix must be 1–16 letters, digits, '-', '.' or '_' followed by
-    /// ": "; anything else is reported whole on <c>stdout</c>.
+    /// ':'; anything else is reported whole on <c>stdout</c>.
     /// </summary>
     internal static (string Stream, string Body) SplitStreamFromLine(string line)
     {
@@ -158,11 +159,6 @@ internal sealed class StepProgressAdapter : IProgress<string>, IAsyncDisposable
             return ("stdout", line);
         }
 
-        if (colon + 1 >= line.Length || line[colon + 1] != ' ')
-        {
-            return ("stdout", line);
-        }
-
         var stream = line.Substring(0, colon);
         foreach (var ch in stream)
         {
@@ -173,9 +169,10 @@ internal sealed class StepProgressAdapter : IProgress<string>, IAsyncDisposable
             }
         }
 
-        // Only the single space after the colon is removed, and any further leading spaces stay in
+        // Only a single space after the colon is removed, and any further leading spaces stay in
         // the body.
-        return (stream, line.Substring(colon + 2));
+        var body = line.Substring(colon + 1);
+        return (stream, body.StartsWith(' ') ? body[1..] : body);
     }
 
     public async ValueTask DisposeAsync()

@@ -54,20 +54,21 @@ public sealed class ProcessRunner : IProcessRunner
 
         var readOut = PumpAsync(process.StandardOutput, stdout, request.OnStdout);
         var readErr = PumpAsync(process.StandardError, stderr, request.OnStderr);
-        if (request.StandardInput is not null)
-        {
-            try
-            {
-                await process.StandardInput.WriteAsync(request.StandardInput).ConfigureAwait(false);
-                process.StandardInput.Close();
-            }
-            catch (IOException) { /* the child closed stdin early */ }
-        }
-
         using var timeout = request.Timeout is { } t ? new CancellationTokenSource(t) : new CancellationTokenSource();
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
+        var timedOut = false;
         try
         {
+            if (request.StandardInput is not null)
+            {
+                try
+                {
+                    await process.StandardInput.WriteAsync(request.StandardInput.AsMemory(), linked.Token).ConfigureAwait(false);
+                    process.StandardInput.Close();
+                }
+                catch (IOException) { /* the child closed stdin early */ }
+            }
+
             await process.WaitForExitAsync(linked.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
@@ -75,10 +76,11 @@ public sealed class ProcessRunner : IProcessRunner
             try { process.Kill(entireProcessTree: true); } catch { /* already gone */ }
             await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
+            timedOut = true;
         }
 
         await Task.WhenAll(readOut, readErr).ConfigureAwait(false);
-        return new ProcessRunResult(process.ExitCode, stdout.ToString(), stderr.ToString(), timeout.IsCancellationRequested);
+        return new ProcessRunResult(process.ExitCode, stdout.ToString(), stderr.ToString(), timedOut);
     }
 
     private static async Task PumpAsync(StreamReader reader, System.Text.StringBuilder sink, Action<string>? onLine)
