@@ -87,7 +87,8 @@ internal sealed class HostRoleApplyHandler : HostHandlerBase
                 await Task.Delay(PollInterval, cancellationToken).ConfigureAwait(false);
             }
         }
-        catch (Exception ex)
+        // A cancelled job is left to the dispatcher, which reports it as cancelled by operator.
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             return JobResult.Fail(ex.Message);
         }

@@ -23,8 +23,8 @@ public sealed record StubJob(string? CapabilityId, string? JobType, List<StubSte
 /// <summary>A /stub/modules request.</summary>
 public sealed record StubModule(string? ModuleId, string? Version, string? Folder);
 
-/// <summary>A /stub/breakglass request.</summary>
-public sealed record StubBreakGlass(string? Command, string? Args);
+/// <summary>A /stub/breakglass request; Sig, when given, replaces the stand-in's own signature.</summary>
+public sealed record StubBreakGlass(string? Command, string? Args, string? Sig = null);
 
 /// <summary>Maps the /stub/ control calls (plain HTTP port).</summary>
 public static class StubControls
@@ -118,7 +118,7 @@ public static class StubControls
                 AgentId = target.Id, Command = b.Command, Args = b.Args, IssuedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                 Nonce = StandInState.Hex(RandomNumberGenerator.GetBytes(16)),
             };
-            cmd.Sig = Convert.ToBase64String(state.Pki.Sign(BreakGlassEnvelope.CommandCanonicalBytes(cmd)));
+            cmd.Sig = b.Sig ?? Convert.ToBase64String(state.Pki.Sign(BreakGlassEnvelope.CommandCanonicalBytes(cmd)));
             var m = state.Bridge.Add(state.Bridge.Inbox, "in", state.Bridge.PanelNode,
                 JsonSerializer.SerializeToUtf8Bytes(cmd, BreakGlassEnvelope.Json));
             return Results.Json(new { inboxId = m.Id, command = cmd });
