@@ -14,7 +14,6 @@ public sealed class StartupAdvertiser : IDisposable
     private readonly TimeProvider _time;
     private readonly ILogger _logger;
     private readonly CancellationTokenSource _cts;
-    private Task? _loop;
 
     public StartupAdvertiser(
         Func<CancellationToken, Task> advertise,
@@ -34,7 +33,7 @@ public sealed class StartupAdvertiser : IDisposable
     public void Start()
     {
         var token = _cts.Token;
-        _loop = Task.Run(() => RunAsync(token));
+        _ = Task.Run(() => RunAsync(token));
     }
 
     private async Task RunAsync(CancellationToken ct)

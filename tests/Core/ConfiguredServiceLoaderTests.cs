@@ -34,7 +34,6 @@ public sealed class ConfiguredServiceLoaderTests
         Assert.Equal(2, rows.Count);
         var g = rows[0];
         Assert.Equal(("grafana", "http://127.0.0.1:3000", "dashboard", "Dashboards"), (g.Name, g.Endpoint, g.ServiceType, g.Description));
-        Assert.Equal(["metrics.read", "metrics.query"], g.Capabilities);
         Assert.Equal((false, true), (g.IsMonitored, g.IsCritical));
         Assert.Equal((true, false), (rows[1].IsMonitored, rows[1].IsCritical));
     }

@@ -40,7 +40,7 @@ public sealed class CapabilityManifestTests
 
         var json = new CapabilityManifestBuilder(registry).BuildJson(
             [new DetectedHostService("nginx", true, "nginx.service", false)],
-            [new ConfiguredServiceRow("cache", "redis://127.0.0.1:6379", "the cache", " Redis ", [], true, false)]);
+            [new ConfiguredServiceRow("cache", "redis://127.0.0.1:6379", "the cache", " Redis ", true, false)]);
 
         var root = JsonDocument.Parse(json).RootElement;
         Assert.Equal(["web.scan", "web.fix"], root.GetProperty("capabilities").EnumerateArray().Select(c => c.GetProperty("id").GetString()));
