@@ -27,7 +27,10 @@ internal sealed class HostFileDeleteHandler : HostHandlerBase
         try
         {
             var input = DeserializeOrThrow<DeleteInput>(envelope.Body);
-            if (string.IsNullOrEmpty(input.Path)) return Task.FromResult(JobResult.Fail("path required"));
+            if (string.IsNullOrEmpty(input.Path))
+            {
+                return Task.FromResult(JobResult.Fail("path required"));
+            }
             _files.Delete(input.Path, input.Recursive, input.Force);
             return Task.FromResult(Json(new { path = input.Path }));
         }

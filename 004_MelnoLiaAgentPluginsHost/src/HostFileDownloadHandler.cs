@@ -28,7 +28,10 @@ internal sealed class HostFileDownloadHandler : HostHandlerBase
         try
         {
             var input = DeserializeOrThrow<DownloadInput>(envelope.Body);
-            if (string.IsNullOrEmpty(input.Dest)) return JobResult.Fail("dest required");
+            if (string.IsNullOrEmpty(input.Dest))
+            {
+                return JobResult.Fail("dest required");
+            }
             progress.Report($"info:download {input.Url} -> {input.Dest}");
             var bytes = await _files.DownloadAsync(input.Url, input.Dest, input.Sha256!, input.Mode, cancellationToken).ConfigureAwait(false);
             return Json(new { dest = input.Dest, bytes });

@@ -27,7 +27,10 @@ internal sealed class HostFileExtractHandler : HostHandlerBase
         try
         {
             var input = DeserializeOrThrow<ExtractInput>(envelope.Body);
-            if (string.IsNullOrEmpty(input.Archive) || string.IsNullOrEmpty(input.Dest)) return JobResult.Fail("archive and dest required");
+            if (string.IsNullOrEmpty(input.Archive) || string.IsNullOrEmpty(input.Dest))
+            {
+                return JobResult.Fail("archive and dest required");
+            }
             await _files.ExtractAsync(input.Archive, input.Dest, input.StripComponents, cancellationToken).ConfigureAwait(false);
             return Json(new { archive = input.Archive, dest = input.Dest });
         }

@@ -26,7 +26,10 @@ internal sealed class HostFileMkdirHandler : HostHandlerBase
         try
         {
             var input = DeserializeOrThrow<MkdirInput>(envelope.Body);
-            if (string.IsNullOrEmpty(input.Path)) return Task.FromResult(JobResult.Fail("path required"));
+            if (string.IsNullOrEmpty(input.Path))
+            {
+                return Task.FromResult(JobResult.Fail("path required"));
+            }
             _files.Mkdir(input.Path, input.Mode, input.Recursive);
             return Task.FromResult(Json(new { path = input.Path }));
         }

@@ -30,7 +30,10 @@ internal sealed class HostFileWriteHandler : HostHandlerBase
         try
         {
             var input = DeserializeOrThrow<WriteInput>(envelope.Body);
-            if (string.IsNullOrEmpty(input.Path)) return JobResult.Fail("path required");
+            if (string.IsNullOrEmpty(input.Path))
+            {
+                return JobResult.Fail("path required");
+            }
             await _files.WriteFileAsync(input.Path, input.Contents, input.Mode, input.Owner, input.Group, input.Backup, cancellationToken).ConfigureAwait(false);
             return Json(new { path = input.Path });
         }

@@ -50,12 +50,19 @@ internal sealed class HostRoleApplyHandler : HostHandlerBase
         {
             return JobResult.Fail(ex.Message);
         }
-        if (string.IsNullOrEmpty(input.Role)) return JobResult.Fail("role required");
+        if (string.IsNullOrEmpty(input.Role))
+        {
+            return JobResult.Fail("role required");
+        }
         // A request still on disk belongs to another job (or a helper that never answered); it is
         // left alone.
-        if (_io.RequestExists()) return JobResult.Fail("another role request is pending");
+        if (_io.RequestExists())
+        {
+            return JobResult.Fail("another role request is pending");
+        }
 
-        var requestId = envelope.JobId.ToString();
+        // Every step of a job shares its JobId, so each request gets its own id.
+        var requestId = Guid.NewGuid().ToString();
         // Lines already in the log belong to earlier requests.
         var seen = _io.ReadLogLines().Length;
         try
@@ -70,8 +77,14 @@ internal sealed class HostRoleApplyHandler : HostHandlerBase
                 var raw = _io.ReadResult();
                 var result = TryParse(raw);
                 var lines = _io.ReadLogLines();
-                if (lines.Length < seen) seen = 0; // the helper started a new log
-                for (; seen < lines.Length; seen++) progress.Report($"stdout:{lines[seen]}");
+                if (lines.Length < seen)
+                {
+                    seen = 0; // the helper started a new log
+                }
+                for (; seen < lines.Length; seen++)
+                {
+                    progress.Report($"stdout:{lines[seen]}");
+                }
 
                 // A result left from an earlier request carries another id and is not ours.
                 if (result is not null && result.RequestId == requestId)
@@ -101,7 +114,10 @@ internal sealed class HostRoleApplyHandler : HostHandlerBase
     /// <summary>Null while there is no result or it is still being written.</summary>
     private static RoleResult? TryParse(string? raw)
     {
-        if (string.IsNullOrWhiteSpace(raw)) return null;
+        if (string.IsNullOrWhiteSpace(raw))
+        {
+            return null;
+        }
         try { return JsonSerializer.Deserialize<RoleResult>(raw, WireOptions); }
         catch (JsonException) { return null; }
     }

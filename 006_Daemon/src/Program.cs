@@ -86,7 +86,9 @@ internal class Program
             builder.Services.AddWindowsService(o => { o.ServiceName = "melnolia-agent"; });
             // appsettings.json beside the binary, then agent.toml +
             // hub.toml, then agent.json, then env vars, CLI args
-            // last — later sources win.
+            // last — later sources win. SetBasePath needs the directory, which enrol may not
+            // have made yet.
+            Directory.CreateDirectory(AgentPaths.ConfigDirectory);
             builder.Configuration
                 .SetBasePath(AgentPaths.ConfigDirectory)
                 .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"),

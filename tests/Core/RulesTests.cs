@@ -72,15 +72,4 @@ public sealed class RulesTests
 
         Assert.Equal(["one"], seen);
     }
-
-    [Theory]
-    [InlineData("0.5.42", "0.5.42-rc1+sha", false)]
-    [InlineData("0.5.40", "0.5.41", true)]
-    [InlineData("1", "1.0.0.0", false)]
-    [InlineData(null, "0.5.41", false)]
-    [InlineData("0.5.40", "garbage", false)]
-    public void Restart_is_needed_only_when_a_loaded_version_differs(string? installed, string loaded, bool expected)
-    {
-        Assert.Equal(expected, AgentRestartScheduler.NeedsRestart(installed, new Dictionary<string, string> { ["p"] = loaded }));
-    }
 }

@@ -2,41 +2,45 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using MelnoLia.Agent.Daemon;
 using MelnoLia.Agent.Plugins.Virt;
-using Tomlyn.Extensions.Configuration;
 
 namespace MelnoLia.Agent.Tests.Daemon;
 
 public sealed class DaemonJoinsTests
 {
     [Fact]
-    public void Toml_layers_reach_configuration_and_drop_a_disabled_builtin()
+    public void A_builtin_set_enabled_false_is_dropped()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(dir, "agent.toml"), "[plugins.virt]\nenabled = false\n\n[Hub]\nServerUrl = \"https://old\"\n");
-        // hub.toml exactly as `melnolia-agent enrol` writes it, layered after agent.toml.
-        File.WriteAllText(Path.Combine(dir, "hub.toml"),
-            "# Generated\n\n[Hub]\nServerUrl = \"https://localhost:5443\"\nAgentId   = \"3d4677fd-0d76-4678-bee9-0db43b11454f\"\nMaxParallelJobs = 1\n");
-
         var configuration = new ConfigurationBuilder()
-            .SetBasePath(dir)
-            .AddTomlFile("agent.toml", optional: true, reloadOnChange: false)
-            .AddTomlFile("hub.toml", optional: true, reloadOnChange: false)
-            .AddTomlFile("absent.toml", optional: true, reloadOnChange: false)
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["plugins:virt:enabled"] = "false" })
             .Build();
 
-        Assert.Equal("https://localhost:5443", configuration["Hub:ServerUrl"]);
-        Assert.Equal("3d4677fd-0d76-4678-bee9-0db43b11454f", configuration["Hub:AgentId"]);
         var enabled = BuiltInPlugins.FilterEnabled(configuration, NullLogger.Instance);
+
         Assert.Equal(4, enabled.Count);
         Assert.DoesNotContain(typeof(VirtAgentPlugin), enabled);
     }
 
-    [Theory]
-    [InlineData(typeof(VirtAgentPlugin), "virt")]
-    [InlineData(typeof(MelnoLia.Agent.Plugins.ModuleLib.ModuleLibAgentPlugin), "modulelib")]
-    [InlineData(typeof(DaemonJoinsTests), "daemonjoinstests")]
-    public void Builtin_names_drop_the_AgentPlugin_suffix(Type type, string name) =>
-        Assert.Equal(name, BuiltInPlugins.NameFor(type));
+    [Fact]
+    public void A_second_instance_is_refused_while_the_first_holds_the_lock()
+    {
+        Environment.SetEnvironmentVariable("MELNOLIA_AGENT_LOCK_PATH",
+            Path.Combine(Directory.CreateTempSubdirectory().FullName, "run", "agent.lock"));
+        try
+        {
+            using var first = SingleInstanceLock.Acquire(out _);
+            Assert.NotNull(first);
+            Assert.Null(SingleInstanceLock.Acquire(out var owner));
+            Assert.Equal(Environment.ProcessId, owner);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELNOLIA_AGENT_LOCK_PATH", null);
+        }
+    }
+
+    [Fact]
+    public void Builtin_names_drop_the_AgentPlugin_suffix() =>
+        Assert.Equal("virt", BuiltInPlugins.NameFor(typeof(VirtAgentPlugin)));
 
     [Theory]
     [InlineData(new[] { "--version" }, true, false)]

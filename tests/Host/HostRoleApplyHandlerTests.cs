@@ -18,6 +18,8 @@ public sealed class HostRoleApplyHandlerTests
         public List<string> Log = new() { "old line" };
         public Func<string, string?>? Result;
         public string? Stale;
+        /// <summary>Answers one poll late and keeps its last result, as the real helper does.</summary>
+        public bool Lags;
 
         public bool RequestExists() => Pending || Request is not null;
         public Task WriteRequestAsync(string json, CancellationToken cancellationToken) { Request = json; return Task.CompletedTask; }
@@ -29,7 +31,10 @@ public sealed class HostRoleApplyHandlerTests
             if (Request is null || Result is null) return Stale;
             var id = JsonDocument.Parse(Request).RootElement.GetProperty("requestId").GetString()!;
             Log.Add("applying"); Log.Add("done");
-            return Result(id);
+            if (!Lags) return Result(id);
+            var earlier = Stale;
+            Stale = Result(id);
+            return earlier;
         }
     }
 
@@ -49,6 +54,27 @@ public sealed class HostRoleApplyHandlerTests
         Assert.Contains("\"success\":true", result.Body);
         Assert.Equal(new[] { "stdout:applying", "stdout:done" }, progress.All.Where(l => l.StartsWith("stdout:")));
         Assert.Equal(1, io.Deletes);
+    }
+
+    [Fact]
+    public async Task Each_role_step_of_a_job_gets_its_own_answer()
+    {
+        var io = new FakeRoleHelperIo { Lags = true };
+        io.Result = id => JsonSerializer.Serialize(new
+        {
+            requestId = id,
+            success = true,
+            message = JsonDocument.Parse(io.Request!).RootElement.GetProperty("role").GetString() + " applied",
+        });
+        var handler = new HostRoleApplyHandler(io);
+        var jobId = Guid.NewGuid();
+
+        foreach (var role in new[] { "webserver", "database" })
+        {
+            var result = await handler.ExecuteAsync(
+                new JobEnvelope(jobId, "host.role.apply", JsonSerializer.Serialize(new { role }), null), new Lines(), CancellationToken.None);
+            Assert.Contains($"{role} applied", result.Body);
+        }
     }
 
     [Fact]

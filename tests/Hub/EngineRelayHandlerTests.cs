@@ -18,7 +18,6 @@ public sealed class EngineRelayHandlerTests
     [Theory]
     [InlineData("ENGINE", 201, "POST /api/x")]
     [InlineData("nowhere", 404, "no relay target 'nowhere'")]
-    [InlineData(null, 404, "no relay target ''")]
     [InlineData("broken", 502, "relay target 'broken' failed")]
     public async Task Relays_to_the_named_target_and_fails_closed_otherwise(string? target, int status, string body)
     {

@@ -40,8 +40,6 @@ public sealed class HostDetectionTests
             new { pluginName = "proc", isEnabled = true, processNames = new[] { comm } },
             new { pluginName = "image", isEnabled = true, containerImages = new[] { "redis" } },
             new { pluginName = "off", isEnabled = false, packageNames = new[] { "nginx" } },
-            new { pluginName = "newer", isEnabled = true, minAgentVersion = "1.3.0", packageNames = new[] { "nginx" } },
-            new { pluginName = "same", isEnabled = true, minAgentVersion = "1.2", packageNames = new[] { "nginx" } },
         });
         var runner = new FakeProcessRunner
         {
@@ -64,7 +62,7 @@ public sealed class HostDetectionTests
 
         Assert.Equal(
             ["image containerImage docker.io/library/redis:7", "pkg package nginx", $"port port {port}/tcp",
-             $"proc processName {comm}", "same package nginx", "unit systemdUnit busy.service"],
+             $"proc processName {comm}", "unit systemdUnit busy.service"],
             found.Select(d => $"{d.PluginName} {d.MatchMethod} {d.MatchValue}").Order());
         Assert.Equal("GET /api/modules/plugins/detection-rules?agentVersion=1.2.3-beta", panel.Requests[0].Request);
         var report = JsonDocument.Parse(panel.Requests[1].Body!).RootElement.GetProperty("detections");

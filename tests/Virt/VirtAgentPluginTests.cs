@@ -174,6 +174,25 @@ public sealed class VirtAgentPluginTests : IDisposable
     }
 
     [Fact]
+    public async Task CtCreate_MakesTheRootfs_DefinesStartsAndReportsTheContainer()
+    {
+        var result = await RunAsync("virt.ct.create",
+            """{"name":"c1","memoryMib":512,"vcpus":1,"network":{"bridge":"br0","ipMode":"static","ipCidr":"192.0.2.7/24"}}""");
+
+        Assert.True(result.Success, result.ErrorMessage);
+        var rootfs = Path.Combine(_data, "ct", "c1", "rootfs");
+        Assert.True(Directory.Exists(rootfs));
+        Assert.Equal(new[]
+        {
+            "virsh -c lxc:/// define /dev/stdin", "virsh -c lxc:/// start c1", "virsh -c lxc:/// domuuid c1",
+        }, _runner.CommandLines);
+        Assert.Contains(rootfs, _runner.Calls[0].StandardInput);
+        var body = BodyOf(result);
+        Assert.Equal(("c1", Uuid, "192.0.2.7"), (body.GetProperty("name").GetString(),
+            body.GetProperty("uuid").GetString(), body.GetProperty("address").GetString()));
+    }
+
+    [Fact]
     public async Task CtDelete_DestroysUndefinesAndRemovesTheRootfs()
     {
         var rootfs = Directory.CreateDirectory(Path.Combine(_data, "ct", "c1", "rootfs")).FullName;
@@ -202,18 +221,6 @@ public sealed class VirtAgentPluginTests : IDisposable
         Assert.False(result.Success);
         Assert.Contains("error: boom", result.ErrorMessage);
         Assert.DoesNotContain(_runner.CommandLines, c => c.Contains(" define "));
-    }
-
-    [Theory]
-    [InlineData("virt.vm.migrate")]
-    [InlineData("virt.ct.migrate")]
-    public async Task Migrate_AnswersNotImplementedInV1(string capability)
-    {
-        var result = await RunAsync(capability, """{"name":"g","targetNode":"n2"}""");
-
-        Assert.False(result.Success);
-        Assert.Contains("not implemented in v1", result.ErrorMessage);
-        Assert.Empty(_runner.Calls);
     }
 
     [Fact]

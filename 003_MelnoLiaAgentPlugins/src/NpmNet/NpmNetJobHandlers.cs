@@ -68,7 +68,7 @@ public sealed class NpmNetProxyUpsertHandler : IJobHandler
                 ? await api.CreateAsync(input.Domain, input.ForwardHost, input.ForwardPort, cancellationToken).ConfigureAwait(false)
                 : await api.UpdateAsync(existing.Id, input.Domain, input.ForwardHost, input.ForwardPort, cancellationToken).ConfigureAwait(false);
             var action = existing is null ? "created" : "updated";
-            progress.Report($"proxy host {host.Id} {action} for {input.Domain}");
+            progress.Report($"info:proxy host {host.Id} {action} for {input.Domain}");
             return JobResult.Ok(JsonSerializer.Serialize(new { action, proxyHost = host }, NpmNetJobInput.JsonOptions));
         }
         catch (Exception ex) when (!cancellationToken.IsCancellationRequested)

@@ -273,7 +273,7 @@ public sealed class JobDispatcher
                 await SafeStepCompletedAsync(connection, jobId, step.StepId,
                     StatusFailed,
                     $"no handler registered for capabilityId '{step.CapabilityId}'",
-                    jobCt).ConfigureAwait(false);
+                    hostStopping).ConfigureAwait(false);
                 allSucceeded = false;
                 firstError ??= $"no handler for '{step.CapabilityId}'";
                 aborted = true;

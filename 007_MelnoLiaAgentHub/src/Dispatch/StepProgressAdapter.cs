@@ -139,8 +139,8 @@ internal sealed class StepProgressAdapter : IProgress<string>, IAsyncDisposable
     }
 
     /// <summary>
-    /// Splits a <c>"stream:body"</c> line (as the plugins report it; one space after the colon
-    /// is allowed) into its stream name and body.
+    /// Splits a <c>"stream:body"</c> line, as the plugins report it, into its stream name and
+    /// body.
     /// The prefix must be 1–16 letters, digits, '-', '.' or '_' followed by
     /// ':'; anything else is reported whole on <c>stdout</c>.
     /// </summary>
@@ -169,10 +169,8 @@ internal sealed class StepProgressAdapter : IProgress<string>, IAsyncDisposable
             }
         }
 
-        // Only a single space after the colon is removed, and any further leading spaces stay in
-        // the body.
-        var body = line.Substring(colon + 1);
-        return (stream, body.StartsWith(' ') ? body[1..] : body);
+        // The body is everything after the colon, leading spaces included.
+        return (stream, line.Substring(colon + 1));
     }
 
     public async ValueTask DisposeAsync()

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using MelnoLia.Agent.Core.Processes;
 
@@ -9,10 +8,9 @@ namespace MelnoLia.Agent.Core.HostDetection;
 
 /// <summary>
 /// Rule-driven (panel database) service detection. <see cref="RefreshRulesAsync"/> fetches the
-/// <see cref="AgentDetectionRule"/> list from the panel and keeps the enabled rules whose
-/// <see cref="AgentDetectionRule.MinAgentVersion"/> this agent meets; <see cref="DetectAsync"/>
-/// checks them against the host: installed packages (<c>dpkg-query</c>), active systemd units
-/// (<c>systemctl is-active</c>), listening ports (<c>/proc/net/tcp*</c>, <c>/proc/net/udp*</c>),
+/// <see cref="AgentDetectionRule"/> list for this agent's version from the panel and keeps the
+/// enabled rules; <see cref="DetectAsync"/> checks them against the host: installed packages
+/// (<c>dpkg-query</c>), active systemd units (<c>systemctl is-active</c>), listening ports (<c>/proc/net/tcp*</c>, <c>/proc/net/udp*</c>),
 /// process names (<c>/proc/*/comm</c>) and running container images (<c>docker ps</c> /
 /// <c>podman ps</c> where present). The first matching rule of a plugin gives that plugin's one
 /// <see cref="DetectedService"/>; plugins with no match are left out.
@@ -23,7 +21,6 @@ public sealed class DynamicServiceDetector
     private const string RulesPath = "/api/modules/plugins/detection-rules";
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private static readonly Regex VersionPrefix = new(@"^\s*v?(\d+(?:\.\d+){0,3})", RegexOptions.Compiled);
     private static readonly TimeSpan ToolTimeout = TimeSpan.FromSeconds(10);
 
     /// <summary>The kernel keeps the first 15 bytes of a process name in comm.</summary>
@@ -55,11 +52,8 @@ public sealed class DynamicServiceDetector
     {
         var requestUri = $"{RulesPath}?agentVersion={Uri.EscapeDataString(_agentVersion)}";
         var fetched = await _http.GetFromJsonAsync<AgentDetectionRule[]>(requestUri, Json, ct).ConfigureAwait(false) ?? [];
-        var agent = ParseVersion(_agentVersion);
-        _rules = fetched
-            .Where(r => r.IsEnabled && !string.IsNullOrWhiteSpace(r.PluginName))
-            .Where(r => agent is null || ParseVersion(r.MinAgentVersion) is not { } min || min <= agent)
-            .ToArray();
+        // The panel selects rules by agent version; only enabled rules are kept.
+        _rules = fetched.Where(r => r.IsEnabled).ToArray();
         _logger.LogDebug("Loaded {Count} of {Total} detection rule(s)", _rules.Count, fetched.Length);
     }
 
@@ -118,18 +112,6 @@ public sealed class DynamicServiceDetector
         }
 
         return null;
-    }
-
-    private static Version? ParseVersion(string? raw)
-    {
-        var m = VersionPrefix.Match(raw ?? string.Empty);
-        if (!m.Success || !Version.TryParse(m.Groups[1].Value.Contains('.') ? m.Groups[1].Value : m.Groups[1].Value + ".0", out var v))
-        {
-            return null;
-        }
-
-        // 1.2 and 1.2.0 compare equal.
-        return new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision));
     }
 
     private async Task<ProcessRunResult?> RunAsync(string file, IReadOnlyList<string> args, CancellationToken ct)
