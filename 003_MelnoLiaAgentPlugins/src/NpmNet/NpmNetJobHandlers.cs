@@ -46,35 +46,51 @@ public sealed class NpmNetEngineStatusHandler : IJobHandler
 }
 
 /// <summary>
-/// <c>npmnet.proxy.upsert</c>: <c>{domain, forwardHost, forwardPort}</c> → updates the domain's
-/// proxy host when one exists, else creates it; the body says which.
+/// Base of the npmnet proxy jobs: reads the body as <see cref="NpmNetJobInput"/> and turns a
+/// thrown error into a failed result (a cancellation of the job itself still propagates).
 /// </summary>
-public sealed class NpmNetProxyUpsertHandler : IJobHandler
+internal abstract class NpmNetProxyJobHandler : IJobHandler
 {
     private readonly Func<NpmNetApiClient> _client;
 
-    public NpmNetProxyUpsertHandler(Func<NpmNetApiClient> client) => _client = client;
+    protected NpmNetProxyJobHandler(Func<NpmNetApiClient> client) => _client = client;
 
-    public string CapabilityId => NpmNetAgentPlugin.ProxyUpsertCapability;
+    public abstract string CapabilityId { get; }
 
     public async Task<JobResult> ExecuteAsync(JobEnvelope envelope, IProgress<string> progress, CancellationToken cancellationToken)
     {
         try
         {
-            var input = NpmNetJobInput.Parse(envelope);
-            var api = _client();
-            var existing = await api.FindByDomainAsync(input.Domain, cancellationToken).ConfigureAwait(false);
-            var host = existing is null
-                ? await api.CreateAsync(input.Domain, input.ForwardHost, input.ForwardPort, cancellationToken).ConfigureAwait(false)
-                : await api.UpdateAsync(existing.Id, input.Domain, input.ForwardHost, input.ForwardPort, cancellationToken).ConfigureAwait(false);
-            var action = existing is null ? "created" : "updated";
-            progress.Report($"info:proxy host {host.Id} {action} for {input.Domain}");
-            return JobResult.Ok(JsonSerializer.Serialize(new { action, proxyHost = host }, NpmNetJobInput.JsonOptions));
+            return await RunAsync(NpmNetJobInput.Parse(envelope), _client(), progress, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             return JobResult.Fail(ex.Message);
         }
+    }
+
+    protected abstract Task<JobResult> RunAsync(NpmNetJobInput input, NpmNetApiClient api, IProgress<string> progress, CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// <c>npmnet.proxy.upsert</c>: <c>{domain, forwardHost, forwardPort}</c> → updates the domain's
+/// proxy host when one exists, else creates it; the body says which.
+/// </summary>
+internal sealed class NpmNetProxyUpsertHandler : NpmNetProxyJobHandler
+{
+    public NpmNetProxyUpsertHandler(Func<NpmNetApiClient> client) : base(client) { }
+
+    public override string CapabilityId => NpmNetAgentPlugin.ProxyUpsertCapability;
+
+    protected override async Task<JobResult> RunAsync(NpmNetJobInput input, NpmNetApiClient api, IProgress<string> progress, CancellationToken cancellationToken)
+    {
+        var existing = await api.FindByDomainAsync(input.Domain, cancellationToken).ConfigureAwait(false);
+        var host = existing is null
+            ? await api.CreateAsync(input.Domain, input.ForwardHost, input.ForwardPort, cancellationToken).ConfigureAwait(false)
+            : await api.UpdateAsync(existing.Id, input.Domain, input.ForwardHost, input.ForwardPort, cancellationToken).ConfigureAwait(false);
+        var action = existing is null ? "created" : "updated";
+        progress.Report($"info:proxy host {host.Id} {action} for {input.Domain}");
+        return JobResult.Ok(JsonSerializer.Serialize(new { action, proxyHost = host }, NpmNetJobInput.JsonOptions));
     }
 }
 
@@ -82,38 +98,28 @@ public sealed class NpmNetProxyUpsertHandler : IJobHandler
 /// <c>npmnet.proxy.verify</c>: <c>{domain, forwardHost, forwardPort}</c> → fails unless the
 /// domain's proxy host exists, is enabled and forwards to that host and port.
 /// </summary>
-public sealed class NpmNetProxyVerifyHandler : IJobHandler
+internal sealed class NpmNetProxyVerifyHandler : NpmNetProxyJobHandler
 {
-    private readonly Func<NpmNetApiClient> _client;
+    public NpmNetProxyVerifyHandler(Func<NpmNetApiClient> client) : base(client) { }
 
-    public NpmNetProxyVerifyHandler(Func<NpmNetApiClient> client) => _client = client;
+    public override string CapabilityId => NpmNetAgentPlugin.ProxyVerifyCapability;
 
-    public string CapabilityId => NpmNetAgentPlugin.ProxyVerifyCapability;
-
-    public async Task<JobResult> ExecuteAsync(JobEnvelope envelope, IProgress<string> progress, CancellationToken cancellationToken)
+    protected override async Task<JobResult> RunAsync(NpmNetJobInput input, NpmNetApiClient api, IProgress<string> progress, CancellationToken cancellationToken)
     {
-        try
+        var host = await api.FindByDomainAsync(input.Domain, cancellationToken).ConfigureAwait(false);
+        if (host is null)
+            return JobResult.Fail($"no proxy host for {input.Domain}");
+        var body = JsonSerializer.Serialize(host, NpmNetJobInput.JsonOptions);
+        if (!host.Enabled)
+            return JobResult.Fail($"proxy host {host.Id} for {input.Domain} is disabled", body);
+        if (!string.Equals(host.ForwardHost, input.ForwardHost, StringComparison.OrdinalIgnoreCase)
+            || host.ForwardPort != input.ForwardPort)
         {
-            var input = NpmNetJobInput.Parse(envelope);
-            var host = await _client().FindByDomainAsync(input.Domain, cancellationToken).ConfigureAwait(false);
-            if (host is null)
-                return JobResult.Fail($"no proxy host for {input.Domain}");
-            var body = JsonSerializer.Serialize(host, NpmNetJobInput.JsonOptions);
-            if (!host.Enabled)
-                return JobResult.Fail($"proxy host {host.Id} for {input.Domain} is disabled", body);
-            if (!string.Equals(host.ForwardHost, input.ForwardHost, StringComparison.OrdinalIgnoreCase)
-                || host.ForwardPort != input.ForwardPort)
-            {
-                return JobResult.Fail(
-                    $"proxy host {host.Id} for {input.Domain} forwards to {host.ForwardHost}:{host.ForwardPort}, "
-                    + $"expected {input.ForwardHost}:{input.ForwardPort}", body);
-            }
-            return JobResult.Ok(body);
+            return JobResult.Fail(
+                $"proxy host {host.Id} for {input.Domain} forwards to {host.ForwardHost}:{host.ForwardPort}, "
+                + $"expected {input.ForwardHost}:{input.ForwardPort}", body);
         }
-        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
-        {
-            return JobResult.Fail(ex.Message);
-        }
+        return JobResult.Ok(body);
     }
 }
 
@@ -121,30 +127,19 @@ public sealed class NpmNetProxyVerifyHandler : IJobHandler
 /// <c>npmnet.proxy.delete</c>: <c>{domain}</c> → deletes the domain's proxy host by its id; a
 /// domain without one counts as deleted.
 /// </summary>
-public sealed class NpmNetProxyDeleteHandler : IJobHandler
+internal sealed class NpmNetProxyDeleteHandler : NpmNetProxyJobHandler
 {
-    private readonly Func<NpmNetApiClient> _client;
+    public NpmNetProxyDeleteHandler(Func<NpmNetApiClient> client) : base(client) { }
 
-    public NpmNetProxyDeleteHandler(Func<NpmNetApiClient> client) => _client = client;
+    public override string CapabilityId => NpmNetAgentPlugin.ProxyDeleteCapability;
 
-    public string CapabilityId => NpmNetAgentPlugin.ProxyDeleteCapability;
-
-    public async Task<JobResult> ExecuteAsync(JobEnvelope envelope, IProgress<string> progress, CancellationToken cancellationToken)
+    protected override async Task<JobResult> RunAsync(NpmNetJobInput input, NpmNetApiClient api, IProgress<string> progress, CancellationToken cancellationToken)
     {
-        try
-        {
-            var input = NpmNetJobInput.Parse(envelope);
-            var api = _client();
-            var host = await api.FindByDomainAsync(input.Domain, cancellationToken).ConfigureAwait(false);
-            if (host is null)
-                return JobResult.Ok($"no proxy host for {input.Domain}; nothing to delete");
-            await api.DeleteAsync(host.Id, cancellationToken).ConfigureAwait(false);
-            return JobResult.Ok($"proxy host {host.Id} for {input.Domain} deleted");
-        }
-        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
-        {
-            return JobResult.Fail(ex.Message);
-        }
+        var host = await api.FindByDomainAsync(input.Domain, cancellationToken).ConfigureAwait(false);
+        if (host is null)
+            return JobResult.Ok($"no proxy host for {input.Domain}; nothing to delete");
+        await api.DeleteAsync(host.Id, cancellationToken).ConfigureAwait(false);
+        return JobResult.Ok($"proxy host {host.Id} for {input.Domain} deleted");
     }
 }
 

@@ -21,7 +21,6 @@ public sealed class DynamicServiceDetector
     private const string RulesPath = "/api/modules/plugins/detection-rules";
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private static readonly TimeSpan ToolTimeout = TimeSpan.FromSeconds(10);
 
     /// <summary>The kernel keeps the first 15 bytes of a process name in comm.</summary>
     private const int CommLength = 15;
@@ -114,19 +113,6 @@ public sealed class DynamicServiceDetector
         return null;
     }
 
-    private async Task<ProcessRunResult?> RunAsync(string file, IReadOnlyList<string> args, CancellationToken ct)
-    {
-        try
-        {
-            return await _runner.RunAsync(new ProcessRunRequest(file, args, Timeout: ToolTimeout), ct).ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            _logger.LogDebug(ex, "{Tool} unavailable for service detection", file);
-            return null;
-        }
-    }
-
     /// <summary>Host facts for one detection pass, each read at most once and only when a rule needs it.</summary>
     private sealed class HostFacts
     {
@@ -156,7 +142,7 @@ public sealed class DynamicServiceDetector
         {
             if (!_units.TryGetValue(unit, out var active))
             {
-                var result = await _owner.RunAsync("systemctl", ["is-active", "--quiet", unit], _ct).ConfigureAwait(false);
+                var result = await _owner._runner.TryRunAsync("systemctl", ["is-active", "--quiet", unit], _owner._logger, _ct).ConfigureAwait(false);
                 _units[unit] = active = result is { Success: true };
             }
 
@@ -166,7 +152,7 @@ public sealed class DynamicServiceDetector
         private async Task<HashSet<string>> LoadPackagesAsync()
         {
             var installed = new HashSet<string>(StringComparer.Ordinal);
-            var result = await _owner.RunAsync("dpkg-query", ["-W", "-f=${db:Status-Abbrev}\t${Package}\n"], _ct).ConfigureAwait(false);
+            var result = await _owner._runner.TryRunAsync("dpkg-query", ["-W", "-f=${db:Status-Abbrev}\t${Package}\n"], _owner._logger, _ct).ConfigureAwait(false);
             if (result is not { Success: true }) return installed;
             foreach (var line in result.Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries))
             {
@@ -240,7 +226,7 @@ public sealed class DynamicServiceDetector
             var images = new List<string>();
             foreach (var tool in new[] { "docker", "podman" })
             {
-                var result = await _owner.RunAsync(tool, ["ps", "--format", "{{.Image}}"], _ct).ConfigureAwait(false);
+                var result = await _owner._runner.TryRunAsync(tool, ["ps", "--format", "{{.Image}}"], _owner._logger, _ct).ConfigureAwait(false);
                 if (result is { Success: true })
                 {
                     images.AddRange(result.Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));

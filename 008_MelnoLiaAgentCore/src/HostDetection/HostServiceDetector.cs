@@ -17,8 +17,6 @@ public sealed class HostServiceDetector
         ("nginx", "nginx.service"),
     ];
 
-    private static readonly TimeSpan ToolTimeout = TimeSpan.FromSeconds(10);
-
     private readonly IProcessRunner _runner;
     private readonly ILogger<HostServiceDetector>? _logger;
 
@@ -35,10 +33,10 @@ public sealed class HostServiceDetector
         foreach (var (package, unit) in KnownServices)
         {
             // ${db:Status-Abbrev} is e.g. "ii "; the second letter 'i' means installed.
-            var status = await RunAsync("dpkg-query", ["-W", "-f=${db:Status-Abbrev}", package], ct).ConfigureAwait(false);
+            var status = await _runner.TryRunAsync("dpkg-query", ["-W", "-f=${db:Status-Abbrev}", package], _logger, ct).ConfigureAwait(false);
             var installed = status is { Success: true, Stdout.Length: >= 2 } && status.Stdout[1] == 'i';
 
-            var show = await RunAsync("systemctl", ["show", "-p", "LoadState", "-p", "ActiveState", unit], ct).ConfigureAwait(false);
+            var show = await _runner.TryRunAsync("systemctl", ["show", "-p", "LoadState", "-p", "ActiveState", unit], _logger, ct).ConfigureAwait(false);
             var props = (show is { Success: true } ? show.Stdout : string.Empty)
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(l => l.Split('=', 2))
@@ -51,18 +49,5 @@ public sealed class HostServiceDetector
         }
 
         return found;
-    }
-
-    private async Task<ProcessRunResult?> RunAsync(string file, IReadOnlyList<string> args, CancellationToken ct)
-    {
-        try
-        {
-            return await _runner.RunAsync(new ProcessRunRequest(file, args, Timeout: ToolTimeout), ct).ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            _logger?.LogDebug(ex, "{Tool} unavailable for host service detection", file);
-            return null;
-        }
     }
 }

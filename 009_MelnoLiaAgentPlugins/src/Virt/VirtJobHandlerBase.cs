@@ -37,4 +37,16 @@ internal abstract class VirtJobHandlerBase : IJobHandler
         ?? throw new InvalidOperationException($"Empty {envelope.CapabilityId} job body.");
 
     protected static JobResult Json(object value) => JobResult.Ok(JsonSerializer.Serialize(value, JsonOptions));
+
+    /// <summary>
+    /// <paramref name="path"/> when it lies within <paramref name="root"/>; a path that leaves it
+    /// (or is the root itself) throws. The trailing separator rejects siblings like "ct2".
+    /// </summary>
+    internal static string Within(string root, string path, string what)
+    {
+        var rootDir = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        return Path.GetFullPath(path).StartsWith(rootDir, StringComparison.Ordinal)
+            ? path
+            : throw new InvalidOperationException($"{what} path '{path}' is outside '{root}'.");
+    }
 }

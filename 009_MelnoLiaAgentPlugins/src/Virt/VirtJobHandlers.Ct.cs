@@ -19,10 +19,9 @@ internal sealed class CtDeleteHandler : VirtJobHandlerBase
     {
         var input = Deserialize<DeleteInput>(envelope);
         var rootfsPath = Path.Combine(Deps.CtRootDir, input.Name, "rootfs");
-        var ctRoot = Path.GetFullPath(Deps.CtRootDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        if (input.RemoveStorage && !Path.GetFullPath(rootfsPath).StartsWith(ctRoot, StringComparison.Ordinal))
+        if (input.RemoveStorage)
         {
-            throw new InvalidOperationException($"Container rootfs path '{rootfsPath}' is outside '{Deps.CtRootDir}'.");
+            Within(Deps.CtRootDir, rootfsPath, "Container rootfs");
         }
 
         if (await Deps.CtConnection.GetStateAsync(input.Name, ct).ConfigureAwait(false) == "running")

@@ -58,17 +58,8 @@ internal sealed class VmCreateHandler : VirtJobHandlerBase
     /// The guest's seed folder, with the same within-root guard as the container rootfs: a name
     /// that leaves <c>SeedDir</c> (or is empty) throws.
     /// </summary>
-    public static string SeedDirOf(VirtDeps deps, string name)
-    {
-        var dir = Path.Combine(deps.SeedDir, name);
-        var root = Path.GetFullPath(deps.SeedDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        if (!Path.GetFullPath(dir).StartsWith(root, StringComparison.Ordinal))
-        {
-            throw new InvalidOperationException($"Seed path '{dir}' is outside '{deps.SeedDir}'.");
-        }
-
-        return dir;
-    }
+    public static string SeedDirOf(VirtDeps deps, string name) =>
+        Within(deps.SeedDir, Path.Combine(deps.SeedDir, name), "Seed");
 }
 
 /// <summary>Starts a defined KVM guest.</summary>
