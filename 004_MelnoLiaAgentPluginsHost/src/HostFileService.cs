@@ -29,7 +29,7 @@ internal class HostFileService
     {
         // The temp file sits beside the target, so the move below stays on one filesystem and
         // replaces the target in a single step.
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         if (backup && File.Exists(path))
         {
             File.Copy(path, path + ".bak", overwrite: true);
@@ -68,7 +68,7 @@ internal class HostFileService
 
         // The download goes to "<dest>.tmp" and reaches dest only after the hash check, so dest
         // never holds unverified bytes.
-        Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dest))!);
         var tmp = dest + ".tmp";
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
         {
@@ -185,6 +185,11 @@ internal class HostFileService
         }
         else if (!Directory.Exists(path))
         {
+            // Without recursive, a missing parent is an error rather than created along the way.
+            if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(path))))
+            {
+                throw new DirectoryNotFoundException($"parent of '{path}' does not exist; pass recursive: true");
+            }
             Directory.CreateDirectory(path);
         }
         if (mode is { } m && !OperatingSystem.IsWindows())

@@ -22,7 +22,7 @@ internal static class HostPackageRunner
     {
         var result = await runner.RunAsync(new ProcessRunRequest(
             FileName: "dpkg-query",
-            Arguments: new[] { "-W", "-f=${Status}", package },
+            Arguments: new[] { "-W", "-f=${Status}", "--", package },
             WorkingDirectory: null,
             Environment: null,
             StandardInput: null,
@@ -30,7 +30,8 @@ internal static class HostPackageRunner
             OnStdout: null,
             OnStderr: null), cancellationToken).ConfigureAwait(false);
         // An unknown package makes dpkg-query fail, giving false. A package that was removed but
-        // left its config files behind has a different status and also counts as not installed.
-        return result.Success && result.Stdout.Contains("install ok installed", StringComparison.Ordinal);
+        // left its config files behind has a different status and also counts as not installed; one
+        // on hold ("hold ok installed") is installed.
+        return result.Success && result.Stdout.Contains("ok installed", StringComparison.Ordinal);
     }
 }

@@ -81,7 +81,8 @@ internal sealed class HostPkgInstallHandler : HostHandlerBase
             progress.Report($"info:apt-get install -y {string.Join(' ', toInstall)}");
             // All missing packages go to a single apt-get call, so a failure leaves none of them
             // reported as installed.
-            var args = new List<string> { "install", "-y" };
+            // "--" ends apt's options, so every name is taken as a package.
+            var args = new List<string> { "install", "-y", "--" };
             args.AddRange(toInstall);
             var result = await _runner.RunAsync(new ProcessRunRequest(
                 FileName: "apt-get",

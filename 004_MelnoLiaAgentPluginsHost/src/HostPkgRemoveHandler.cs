@@ -37,7 +37,8 @@ internal sealed class HostPkgRemoveHandler : HostHandlerBase
             // configuration as well.
             var verb = input.Purge == true ? "purge" : "remove";
             progress.Report($"info:apt-get {verb} -y {string.Join(' ', input.Packages)}");
-            var args = new List<string> { verb, "-y" };
+            // "--" ends apt's options, so every name is taken as a package.
+            var args = new List<string> { verb, "-y", "--" };
             args.AddRange(input.Packages);
             var result = await _runner.RunAsync(new ProcessRunRequest(
                 FileName: "apt-get",

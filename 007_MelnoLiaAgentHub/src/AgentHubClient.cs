@@ -653,7 +653,7 @@ public sealed class AgentHubClient : IHostedService, IAsyncDisposable
                 "Advertised capability manifest ({Bytes} bytes, {StaticServices} static, {DynamicServices} dynamic, {Configured} configured service(s))",
                 json.Length, detected.Count, dynamicDetections.Count, configuredServices.Count);
         }
-        catch (OperationCanceledException) { /* shutting down */ }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { /* shutting down */ }
         catch (Exception ex)
         {
             if (throwOnFailure)
@@ -723,7 +723,7 @@ public sealed class AgentHubClient : IHostedService, IAsyncDisposable
                         // even when inbound traffic to the box is blocked.
                         await DeliverUpdateResultAsync(ct).ConfigureAwait(false);
                     }
-                    catch (OperationCanceledException) { return; }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
                     catch (Exception ex) { _logger.LogDebug(ex, "Heartbeat drop"); }
                 }
             }

@@ -34,7 +34,7 @@ public sealed class PanelApiClient : IDisposable
     public async Task<IReadOnlyList<AgentDetectionRule>> GetDetectionRulesAsync(string agentVersion, CancellationToken ct)
     {
         // The panel selects rules by agent version. Only enabled rules are kept locally as well.
-        var requestUri = $"/api/modules/plugins/detection-rules?agentVersion={agentVersion}";
+        var requestUri = $"/api/modules/plugins/detection-rules?agentVersion={Uri.EscapeDataString(agentVersion)}";
 
         try
         {

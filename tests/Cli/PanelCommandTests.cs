@@ -77,14 +77,18 @@ public sealed class EnrolCommandTests
     [InlineData("incomplete", 2, "missing required fields")]
     [InlineData("unreachable", 3, "Could not reach https://panel.test/api/networkops/agents/enrol")]
     [InlineData("enrolled", 5, "Existing enrolment present")]
+    [InlineData("unwritable", 4, "Failed to persist enrolment files")]
     public async Task Enrol_failures_leave_no_new_identity(string kind, int exitCode, string error)
     {
         var dir = Directory.CreateTempSubdirectory("melnolia-cfg-").FullName;
         if (kind == "enrolled") File.WriteAllText(Path.Combine(dir, "agent.crt"), "OLD");
+        // A folder where agent.key belongs makes the key's final move fail.
+        if (kind == "unwritable") Directory.CreateDirectory(Path.Combine(dir, "agent.key", "x"));
         var panel = new FakePanel(kind switch
         {
             "refused" => _ => FakePanel.Text(HttpStatusCode.Forbidden, "token_invalid"),
             "incomplete" => _ => FakePanel.Json(HttpStatusCode.OK, new { agentId = Guid.NewGuid() }),
+            "unwritable" => _ => FakePanel.Json(HttpStatusCode.OK, new { agentId = Guid.NewGuid(), certPem = "CERT\n", caPem = "CA\n" }),
             _ => null,
         });
         var stderr = new StringWriter();
@@ -94,6 +98,7 @@ public sealed class EnrolCommandTests
         Assert.Equal(exitCode, exit);
         Assert.Contains(error, stderr.ToString());
         Assert.False(File.Exists(Path.Combine(dir, "hub.toml")));
+        Assert.Empty(Directory.GetFiles(dir, ".*.tmp-*")); // no temp copy of the key is left behind
     }
 
     [Theory]
@@ -144,15 +149,23 @@ public sealed class ImportCommandTests
     [InlineData("bad-key", 4, "Could not load the client certificate")]
     [InlineData("unauthorized", 2, "did not accept this host's certificate")]
     [InlineData("unreachable", 3, "Could not reach https://panel.test/api/networkops/agents/import")]
+    [InlineData("bad-url", 1, "Server URL 'panel.test' is not an absolute URI")]
+    [InlineData("not-json", 2, "Import succeeded but the response could not be parsed.")]
     public async Task Import_failures_exit_with_their_codes(string kind, int exitCode, string error)
     {
         var dir = kind == "unenrolled" ? Directory.CreateTempSubdirectory("melnolia-cfg-").FullName
             : FakePanel.EnrolledConfigDir(withHubToml: kind != "no-server");
         if (kind == "bad-key") File.WriteAllText(Path.Combine(dir, "agent.key"), "not a key");
-        var panel = new FakePanel(kind == "unauthorized" ? _ => FakePanel.Text(HttpStatusCode.Unauthorized, "no cert") : null);
+        var panel = new FakePanel(kind switch
+        {
+            "unauthorized" => _ => FakePanel.Text(HttpStatusCode.Unauthorized, "no cert"),
+            "not-json" => _ => FakePanel.Text(HttpStatusCode.OK, "<html>proxy login</html>"),
+            _ => null,
+        });
         var stderr = new StringWriter();
 
-        var exit = await ImportCommand.RunAsync(kind == "bad-guid" ? ["--server-id", "nope"] : [], panel, dir, new StringWriter(), stderr);
+        string[] args = kind switch { "bad-guid" => ["--server-id", "nope"], "bad-url" => ["--server", "panel.test"], _ => [] };
+        var exit = await ImportCommand.RunAsync(args, panel, dir, new StringWriter(), stderr);
 
         Assert.Equal(exitCode, exit);
         Assert.Contains(error, stderr.ToString());

@@ -64,17 +64,30 @@ public sealed class HostingTests
     [InlineData("missing", "install directory not found")]
     [InlineData("empty", "no candidate plugin dll")]
     [InlineData("failinit", "no plugins from mod registered")]
+    [InlineData("ctorthrows", "load of mod failed")]
     public async Task Dynamic_plugin_load_failures_register_nothing(string kind, string error)
     {
         var (manager, registry, seen) = NewManager(failInit: kind == "failinit");
         var dir = kind == "missing" ? Path.Combine(Path.GetTempPath(), "melnolia-no-such-" + Guid.NewGuid()) : ModuleDir(kind != "empty");
+        // The second plugin type's constructor throws after the first plugin initialised.
+        Environment.SetEnvironmentVariable("MELNOLIA_TESTS_PLUGIN_CTOR_THROWS", kind == "ctorthrows" ? "1" : null);
 
         var result = await manager.LoadFromDirectoryAsync(dir, "mod", CancellationToken.None);
+        Environment.SetEnvironmentVariable("MELNOLIA_TESTS_PLUGIN_CTOR_THROWS", null);
 
         Assert.False(result.Success);
         Assert.Contains(error, result.Error);
         Assert.Empty(registry.Plugins);
-        Assert.Empty(seen);
+        // A plugin rolled back after its init is shut down too.
+        Assert.Equal(kind == "ctorthrows" ? ["initialised", "shutdown"] : [], seen);
+    }
+
+    [Fact]
+    public void Plugin_dir_discovery_keeps_the_plugin_types_of_a_dll_with_a_type_that_cannot_load()
+    {
+        var types = new PluginLoader(NullLogger.Instance).DiscoverPluginTypes(ModuleDir());
+
+        Assert.Contains(types, t => t.Name == "EchoTestPlugin");
     }
 
     [Fact]

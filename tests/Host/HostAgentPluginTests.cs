@@ -39,6 +39,7 @@ public sealed class HostAgentPluginTests : IDisposable
         r.FileName != "dpkg-query" ? new ProcessRunResult(0, "", "", false)
         : packages.Contains(r.Arguments[^1]) ? new ProcessRunResult(0, "install ok installed", "", false)
         : r.Arguments[^1] == "gone" ? new ProcessRunResult(0, "deinstall ok config-files", "", false)
+        : r.Arguments[^1] == "held" ? new ProcessRunResult(0, "hold ok installed", "", false)
         : new ProcessRunResult(1, "", "dpkg-query: no packages found", false);
 
     [Fact]
@@ -48,7 +49,7 @@ public sealed class HostAgentPluginTests : IDisposable
         var result = await RunAsync("host.pkg.install", new { packages = new[] { "curl", "jq" } });
 
         Assert.True(result.Success, result.ErrorMessage);
-        Assert.Equal(new[] { "dpkg-query -W -f=${Status} curl", "dpkg-query -W -f=${Status} jq", "apt-get update", "apt-get install -y jq" }, _runner.CommandLines);
+        Assert.Equal(new[] { "dpkg-query -W -f=${Status} -- curl", "dpkg-query -W -f=${Status} -- jq", "apt-get update", "apt-get install -y -- jq" }, _runner.CommandLines);
         Assert.Equal("noninteractive", _runner.Calls[^1].Environment!["DEBIAN_FRONTEND"]);
         Assert.Equal("""{"installed":["jq"],"alreadyInstalled":["curl"]}""", result.Body);
     }
@@ -64,10 +65,10 @@ public sealed class HostAgentPluginTests : IDisposable
     }
 
     [Fact]
-    public async Task Pkg_verify_names_every_missing_package_and_config_files_count_as_missing()
+    public async Task Pkg_verify_names_every_missing_package_config_files_count_as_missing_and_held_as_installed()
     {
         Installed("curl");
-        var result = await RunAsync("host.pkg.verify", new { packages = new[] { "jq", "curl", "gone" } });
+        var result = await RunAsync("host.pkg.verify", new { packages = new[] { "jq", "curl", "gone", "held" } });
 
         Assert.False(result.Success);
         Assert.Equal("not installed: jq, gone", result.ErrorMessage);
@@ -79,7 +80,7 @@ public sealed class HostAgentPluginTests : IDisposable
         _runner.Answer = _ => new ProcessRunResult(100, "", "E: locked", false);
         var result = await RunAsync("host.pkg.remove", new { packages = new[] { "jq" }, purge = true });
 
-        Assert.Equal("apt-get purge -y jq", Assert.Single(_runner.CommandLines));
+        Assert.Equal("apt-get purge -y -- jq", Assert.Single(_runner.CommandLines));
         Assert.Equal("apt-get purge failed (exit 100): E: locked", result.ErrorMessage);
     }
 
@@ -96,6 +97,27 @@ public sealed class HostAgentPluginTests : IDisposable
         Assert.Equal("new", File.ReadAllText(path));
         Assert.Equal("old", File.ReadAllText(path + ".bak"));
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
+    }
+
+    [Fact]
+    public async Task File_write_and_download_take_a_bare_file_name_in_the_working_directory()
+    {
+        using var server = Serve("bits"u8.ToArray(), out var url);
+        var cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = _dir;
+        try
+        {
+            var written = await RunAsync("host.file.write", new { path = "app.conf", contents = "new" });
+            var downloaded = await RunAsync("host.file.download", new { url, dest = "bits.bin" });
+            Assert.True(written.Success, written.ErrorMessage);
+            Assert.True(downloaded.Success, downloaded.ErrorMessage);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = cwd;
+        }
+        Assert.Equal("new", File.ReadAllText(Path.Combine(_dir, "app.conf")));
+        Assert.Equal("bits", File.ReadAllText(Path.Combine(_dir, "bits.bin")));
     }
 
     [Fact]

@@ -14,12 +14,15 @@ public sealed class BreakGlassServiceTests
     {
         public Queue<BridgeMessage> Inbox { get; } = new();
         public List<(string Destination, BreakGlassReply Reply)> Sent { get; } = new();
+        /// <summary>How many polls time out (as an HTTP client timeout does) before one answers.</summary>
+        public int TimeoutsLeft { get; set; }
         private long _cursor;
 
         public Task<string?> GetIdentityAsync(CancellationToken ct) => Task.FromResult<string?>("node");
 
         public Task<(IReadOnlyList<BridgeMessage> Messages, long Cursor)> GetInboxAsync(long since, CancellationToken ct)
         {
+            if (TimeoutsLeft-- > 0) throw new TaskCanceledException("The request was canceled due to the configured HttpClient.Timeout");
             var batch = Inbox.ToList();
             Inbox.Clear();
             _cursor += batch.Count;
@@ -49,7 +52,7 @@ public sealed class BreakGlassServiceTests
     public BreakGlassServiceTests()
     {
         _service = new BreakGlassService(
-            Options.Create(new BreakGlassOptions { Enabled = true }),
+            Options.Create(new BreakGlassOptions { Enabled = true, PollIntervalSeconds = 1 }),
             _bridge,
             new FakeDiagnostics(),
             _panelKey.GeneratePublicKey().GetEncoded(),
@@ -116,5 +119,18 @@ public sealed class BreakGlassServiceTests
 
         var expected = fault == "replay" ? 1 : 0;
         Assert.Equal((expected, expected), (_restarts, _bridge.Sent.Count));
+    }
+
+    [Fact]
+    public async Task A_timed_out_poll_does_not_end_the_listening_loop()
+    {
+        _bridge.TimeoutsLeft = 1;
+        Enqueue("status");
+
+        await _service.StartAsync(CancellationToken.None);
+        for (var waited = 0; waited < 5000 && _bridge.Sent.Count == 0; waited += 50) await Task.Delay(50);
+        await _service.StopAsync(CancellationToken.None);
+
+        Assert.Equal("n-1", Assert.Single(_bridge.Sent).Reply.Nonce);
     }
 }

@@ -89,6 +89,13 @@ public sealed class SshAgentPluginTests
         Assert.Equal(("own", 2222), (executor.Last!.Password, executor.Last.Port));
         Assert.Equal("SSH exit 3", failed.ErrorMessage);
         Assert.Equal("""{"exitCode":3,"stdout":"","stderr":"boom"}""", failed.Body);
+
+        // A store file cut short (a write interrupted) is not overwritten by the next save.
+        var path = Path.Combine(dir, "credentials.json");
+        File.WriteAllText(path, File.ReadAllText(path)[..20]);
+        var cut = File.ReadAllText(path);
+        Assert.ThrowsAny<JsonException>(() => store.Save(new SshCredential("other", "pw", null)));
+        Assert.Equal(cut, File.ReadAllText(path));
         Directory.Delete(dir, recursive: true);
     }
 }

@@ -49,7 +49,7 @@ public sealed class SshCredentialStore
         if (string.IsNullOrWhiteSpace(credential.Host)) throw new ArgumentException("Host cannot be empty", nameof(credential));
         lock (_gate)
         {
-            var doc = Load();
+            var doc = Load(forUpdate: true);
             doc.Entries.RemoveAll(e => string.Equals(e.Host, credential.Host, StringComparison.OrdinalIgnoreCase));
             doc.Entries.Add(new Entry
             {
@@ -67,14 +67,18 @@ public sealed class SshCredentialStore
     {
         lock (_gate)
         {
-            var doc = Load();
+            var doc = Load(forUpdate: true);
             var removed = doc.Entries.RemoveAll(e => string.Equals(e.Host, host, StringComparison.OrdinalIgnoreCase));
             if (removed > 0) Save(doc);
             return removed > 0;
         }
     }
 
-    private Document Load()
+    /// <summary>
+    /// An unreadable or malformed file reads as empty, except for an update: that throws, so the
+    /// save that follows cannot overwrite the other hosts' credentials.
+    /// </summary>
+    private Document Load(bool forUpdate = false)
     {
         try
         {
@@ -83,7 +87,7 @@ public sealed class SshCredentialStore
             if (text.TrimStart().StartsWith('[')) return new Document { Entries = JsonSerializer.Deserialize<List<Entry>>(text) ?? new() };
             return JsonSerializer.Deserialize<Document>(text) ?? new Document();
         }
-        catch { return new Document(); }
+        catch (Exception ex) when (!forUpdate || ex is FileNotFoundException or DirectoryNotFoundException) { return new Document(); }
     }
 
     private void Save(Document doc)

@@ -53,10 +53,11 @@ public sealed class SystemVitalsSampler
         _rootDisk = rootDisk ?? DefaultRootDisk;
         _uptimeMs = uptimeMs ?? (() => Environment.TickCount64);
         _isLinux = isLinux ?? RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
-        // Converts Stopwatch ticks to microseconds, multiplying before dividing to keep precision.
+        // Converts Stopwatch ticks to microseconds through TimeSpan (100 ns ticks), which cannot
+        // overflow the way timestamp × 1,000,000 does on a nanosecond clock after about 2.5 hours.
         // With a frequency of 10,000,000, a timestamp of 25,000,000 gives 2,500,000 µs.
         _monoUsec = monotonicUsec ??
-            (() => System.Diagnostics.Stopwatch.GetTimestamp() * 1_000_000 / System.Diagnostics.Stopwatch.Frequency);
+            (() => System.Diagnostics.Stopwatch.GetElapsedTime(0).Ticks / 10);
     }
 
     public VitalsSample Sample()

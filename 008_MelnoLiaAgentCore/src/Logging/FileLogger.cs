@@ -78,19 +78,38 @@ public sealed class FileLogger : ILogger, IDisposable
         while (!_logQueue.IsEmpty && DateTime.UtcNow < deadline)
             Thread.Sleep(10);
 
-        _currentWriter?.Flush();
+        // Taken like a write, so the flush neither races a rotation nor returns mid-write.
+        _writeSemaphore.Wait();
+        try
+        {
+            _currentWriter?.Flush();
+        }
+        finally
+        {
+            _writeSemaphore.Release();
+        }
     }
 
     private async Task ProcessLogQueueAsync()
     {
-        // Takes one entry per pass and sleeps 100 ms only when the queue is empty.
-        while (!_cts.IsCancellationRequested)
+        // Takes one entry per pass and sleeps 100 ms only when the queue is empty. After Dispose
+        // cancels, the loop goes on until the queue is drained.
+        while (!_cts.IsCancellationRequested || !_logQueue.IsEmpty)
         {
             try
             {
-                if (_logQueue.TryDequeue(out var logEntry))
+                // An entry leaves the queue only once written, so an empty queue means Flush has
+                // nothing left to wait for.
+                if (_logQueue.TryPeek(out var logEntry))
                 {
-                    await WriteLogEntryAsync(logEntry);
+                    try
+                    {
+                        await WriteLogEntryAsync(logEntry);
+                    }
+                    finally
+                    {
+                        _logQueue.TryDequeue(out _);
+                    }
                 }
                 else
                 {
@@ -99,9 +118,9 @@ public sealed class FileLogger : ILogger, IDisposable
             }
             catch (OperationCanceledException)
             {
-                // Cancellation from Dispose ends the Task.Delay with OperationCanceledException
-                // and stops the loop.
-                break;
+                // Cancellation from Dispose ends the Task.Delay with OperationCanceledException;
+                // the loop condition then drains what is still queued.
+                continue;
             }
             catch (Exception ex)
             {
@@ -197,8 +216,8 @@ public sealed class FileLogger : ILogger, IDisposable
 
     public void Dispose()
     {
-        // Cancels first so the loop exits, then waits up to five seconds for it; a timeout returns
-        // false rather than throwing.
+        // Cancels first so the loop drains the queue and exits, then waits up to five seconds for
+        // it; a timeout returns false rather than throwing.
         _cts.Cancel();
         
         // Wait for pending log writes to complete

@@ -163,8 +163,9 @@ public class DynamicPluginManager
                 }
                 catch (ReflectionTypeLoadException rte)
                 {
-                    // No type from this dll is used, not even the ones that did load.
+                    // The types that did load are still used.
                     _logger.LogWarning(rte, "[dynplugin] {Module}: type-load failed for {Dll}", moduleId, Path.GetFileName(dll));
+                    pluginTypes.AddRange(rte.Types.OfType<Type>().Where(t => !t.IsAbstract && !t.IsInterface && typeof(IAgentPlugin).IsAssignableFrom(t)));
                 }
             }
 
@@ -176,8 +177,8 @@ public class DynamicPluginManager
             }
 
             // A constructor exception is not caught inside this loop. It reaches the outer catch,
-            // which unregisters every plugin this batch already initialised and fails the whole
-            // module.
+            // which shuts down and unregisters every plugin this batch already initialised and
+            // fails the whole module.
             foreach (var pluginType in pluginTypes)
             {
                 // DI-construct so constructor deps resolve against the host's
@@ -276,8 +277,16 @@ public class DynamicPluginManager
             // before the throw.
             foreach (var n in loadedNames)
             {
-                // Only plugins that finished init are in loadedNames, so only those are
-                // unregistered here.
+                // Only plugins that finished init are in loadedNames, so only those are shut
+                // down and unregistered here.
+                try
+                {
+                    _byName[n].Plugin.ShutdownAsync(CancellationToken.None).GetAwaiter().GetResult();
+                }
+                catch (Exception shutdownEx)
+                {
+                    _logger.LogWarning(shutdownEx, "[dynplugin] {Name}: ShutdownAsync faulted during load rollback", n);
+                }
                 _registry.TryUnregister(n);
                 _byName.Remove(n);
             }

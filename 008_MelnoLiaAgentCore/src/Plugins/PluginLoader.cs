@@ -50,6 +50,8 @@ public sealed class PluginLoader
 
         // Hook up the custom resolver so plugins can resolve dependencies that
         // live alongside the plugin DLLs.
+        // Removed first, so a second discovery run does not subscribe the resolver twice.
+        AppDomain.CurrentDomain.AssemblyResolve -= ResolveAssembly;
         AppDomain.CurrentDomain.AssemblyResolve += ResolveAssembly;
 
         var pluginDlls = new List<string>();
@@ -137,6 +139,8 @@ public sealed class PluginLoader
             catch (ReflectionTypeLoadException rte)
             {
                 _logger.LogWarning(rte, "Plugin discovery: type-load failed for {Asm}", asm.GetName().Name);
+                // The types that did load are still scanned.
+                types.AddRange(rte.Types.OfType<Type>().Where(t => !t.IsAbstract && !t.IsInterface && typeof(IAgentPlugin).IsAssignableFrom(t)));
             }
             catch (Exception ex)
             {

@@ -354,24 +354,40 @@ public static class EnrolCommand
         // volume. The leading dot hides it, and the Guid suffix keeps two runs writing the same
         // file from colliding.
         var tmp = Path.Combine(dir, $".{Path.GetFileName(targetPath)}.tmp-{Guid.NewGuid():N}");
-        File.WriteAllText(tmp, contents, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
-
-        // Platform-specific permissions. The mode is set with the .NET File
-        // API rather than shelling out to chmod.
-        if (!OperatingSystem.IsWindows())
+        // Off Windows the temp file is created with the mode already set, so the key is never
+        // readable by others, not even for a moment.
+        var create = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows()) create.UnixCreateMode = ModeFromBits(mode);
+        try
         {
-            // The mode is applied to the temp file before the move, so the final path never
-            // appears with the default permissions. For example, 0x180 is decimal 384, which is
-            // octal 0600.
-            File.SetUnixFileMode(tmp, ModeFromBits(mode));
-            // Best-effort chown to the service account. If it doesn't exist
-            // (operator overrode the systemd unit's User=), continue as
-            // the current user; the file's permissive for root regardless.
-            TryChownToMelnolia(tmp);
-        }
+            using (var writer = new StreamWriter(tmp, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false), create))
+            {
+                writer.Write(contents);
+            }
 
-        // overwrite: true is what lets --force replace existing files in place.
-        File.Move(tmp, targetPath, overwrite: true);
+            // Platform-specific permissions. The mode is set with the .NET File
+            // API rather than shelling out to chmod.
+            if (!OperatingSystem.IsWindows())
+            {
+                // The mode is applied to the temp file before the move, so the final path never
+                // appears with the default permissions. For example, 0x180 is decimal 384, which
+                // is octal 0600.
+                File.SetUnixFileMode(tmp, ModeFromBits(mode));
+                // Best-effort chown to the service account. If it doesn't exist
+                // (operator overrode the systemd unit's User=), continue as
+                // the current user; the file's permissive for root regardless.
+                TryChownToMelnolia(tmp);
+            }
+
+            // overwrite: true is what lets --force replace existing files in place.
+            File.Move(tmp, targetPath, overwrite: true);
+        }
+        catch
+        {
+            // A failed write leaves no temp copy of the contents behind.
+            File.Delete(tmp);
+            throw;
+        }
     }
 
     private static UnixFileMode ModeFromBits(int bits)

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace MelnoLia.Agent.Cli;
@@ -84,6 +85,11 @@ public static class ImportCommand
             errw.WriteLine($"--server not given and no ServerUrl found in {tomlPath}. Pass --server https://panel.example.");
             return 1;
         }
+        if (!Uri.TryCreate(serverUrl, UriKind.Absolute, out var serverUri))
+        {
+            errw.WriteLine($"Server URL '{serverUrl}' is not an absolute URI. Pass --server https://panel.example.");
+            return 1;
+        }
 
         X509Certificate2 clientCert;
         try
@@ -131,7 +137,7 @@ public static class ImportCommand
         // caller, as the handler parameter documents.
         using var http = new HttpClient(innerHandler, disposeHandler: handler is null)
         {
-            BaseAddress = new Uri(serverUrl),
+            BaseAddress = serverUri,
             Timeout = TimeSpan.FromSeconds(30),
         };
 
@@ -171,9 +177,11 @@ public static class ImportCommand
             return 2;
         }
 
-        var result = await resp.Content.ReadFromJsonAsync<ImportResult>().ConfigureAwait(false);
+        ImportResult? result;
+        try { result = await resp.Content.ReadFromJsonAsync<ImportResult>().ConfigureAwait(false); }
+        catch (JsonException) { result = null; }
 
-        // A body that is the literal JSON null deserializes to null here.
+        // A body that is the literal JSON null, or no JSON at all, leaves null here.
         if (result is null)
         {
             errw.WriteLine("Import succeeded but the response could not be parsed.");

@@ -147,15 +147,16 @@ public sealed class SingleInstanceLock : IDisposable
     }
 
     /// <summary>
-    /// Idempotent and never throws. The stream is closed first, releasing the lock, then both files
-    /// are removed. Each step's failure is ignored so the rest still run.
+    /// Idempotent and never throws. Both files are removed while the lock is still held, then the
+    /// stream is closed, releasing it, so a new instance's lock file is never deleted. Each step's
+    /// failure is ignored so the rest still run.
     /// </summary>
     public void Dispose()
     {
         if (_disposed) return;
         _disposed = true;
-        try { _stream.Dispose(); } catch { }
         try { File.Delete(_path); } catch { }
         try { File.Delete(_pidPath); } catch { }
+        try { _stream.Dispose(); } catch { }
     }
 }
