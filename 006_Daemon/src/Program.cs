@@ -102,8 +102,9 @@ internal class Program
             // The log directory must exist before the file logger is pointed at it.
             Directory.CreateDirectory(AgentPaths.LogDirectory);
 
-            // The newest 10 files are kept, each capped at 5 MB, at Information and above.
-            var fileLogger = new FileLogger(
+            // The newest 10 files are kept, each capped at 5 MB, at Information and above. Disposed
+            // when Main leaves this block, so what the host logs while stopping is written too.
+            using var fileLogger = new FileLogger(
                 AgentPaths.LogDirectory,
                 logFilePrefix: "melnolia-agent",
                 maxFileCount: 10,
