@@ -46,13 +46,13 @@ internal class Program
         // fails immediately with a clean diagnostic + exit code 2
         // rather than racing the admin socket and operator-visible
         // state.
-        SingleInstanceLock? _instanceLock;
+        SingleInstanceLock? instanceLock;
         // Acquire sets this to 0 when the holder's PID is unknown, which is why the message below
         // prints "unknown" for anything not positive.
         int owningPid;
         try
         {
-            _instanceLock = SingleInstanceLock.Acquire(out owningPid);
+            instanceLock = SingleInstanceLock.Acquire(out owningPid);
         }
         catch (Exception ex)
         {
@@ -63,7 +63,7 @@ internal class Program
             return 3;
         }
         // A null lock with no exception means another process holds the lock file.
-        if (_instanceLock is null)
+        if (instanceLock is null)
         {
             Console.Error.WriteLine(
                 $"melnolia-agent: another instance is already running (pid={(owningPid > 0 ? owningPid.ToString() : "unknown")}) — refusing to start.");
@@ -200,7 +200,7 @@ internal class Program
             // release the kernel lock anyway, but explicit cleanup
             // also removes the sidecar PID file so a subsequent
             // diagnostic check doesn't think we're still running.
-            _instanceLock?.Dispose();
+            instanceLock?.Dispose();
         }
     }
 }
