@@ -63,7 +63,7 @@ public static class EnrolCommand
         TextWriter? stderr              = null)
     {
         // Callers can pass a handler to test the network path (the unit
-        // tests do). Other callers (Cli Main.cs) leave it null and we
+        // tests do). Other callers (Cli Program.cs) leave it null and we
         // create a normal HttpClientHandler.
         var outw = stdout ?? Console.Out;
         var errw = stderr ?? Console.Error;
@@ -137,18 +137,18 @@ public static class EnrolCommand
         {
             // Surface the server's body for diagnostic purposes — typical
             // shapes are { token_invalid }, { agentId_required }, etc.
-            var body_text = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
+            var bodyText = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             errw.WriteLine($"Server refused enrolment: HTTP {(int)resp.StatusCode}");
-            if (!string.IsNullOrWhiteSpace(body_text)) errw.WriteLine($"  detail: {body_text.Trim()}");
+            if (!string.IsNullOrWhiteSpace(bodyText)) errw.WriteLine($"  detail: {bodyText.Trim()}");
             return 2;
         }
 
-        EnrolResponse? r;
-        try { r = await resp.Content.ReadFromJsonAsync<EnrolResponse>().ConfigureAwait(false); }
+        EnrolResponse? enrolResponse;
+        try { enrolResponse = await resp.Content.ReadFromJsonAsync<EnrolResponse>().ConfigureAwait(false); }
         catch (Exception ex) { errw.WriteLine($"Server response was not a valid EnrolResponse: {ex.Message}"); return 2; }
         // Guid.Empty is rejected as well as null, because an empty agentId would be written to
         // hub.toml as a real identity.
-        if (r is null || r.AgentId == Guid.Empty || string.IsNullOrWhiteSpace(r.CertPem) || string.IsNullOrWhiteSpace(r.CaPem))
+        if (enrolResponse is null || enrolResponse.AgentId == Guid.Empty || string.IsNullOrWhiteSpace(enrolResponse.CertPem) || string.IsNullOrWhiteSpace(enrolResponse.CaPem))
         {
             errw.WriteLine("Server response missing required fields (agentId, certPem, caPem).");
             return 2;
@@ -167,18 +167,18 @@ public static class EnrolCommand
             // reject its newly-rotated cert (signed by next CA) at the first
             // mTLS hand-shake. caPemNext is null when no rotation is
             // pending; we just persist the signing CA in that case.
-            var caChain = r.CaPem.TrimEnd('\n', '\r', ' ');
+            var caChain = enrolResponse.CaPem.TrimEnd('\n', '\r', ' ');
             // Each PEM has its trailing whitespace trimmed and the two are joined with one
             // newline. For example, "A\n" and "B\n" become "A\nB", with no final newline.
-            if (!string.IsNullOrWhiteSpace(r.CaPemNext))
+            if (!string.IsNullOrWhiteSpace(enrolResponse.CaPemNext))
             {
-                caChain = caChain + "\n" + r.CaPemNext!.TrimEnd('\n', '\r', ' ');
+                caChain = caChain + "\n" + enrolResponse.CaPemNext!.TrimEnd('\n', '\r', ' ');
             }
 
             // The cert is written first and the key last, and the check above looks only at
             // agent.crt. If a later write fails, agent.crt still exists, so the next run stops
             // with exit 5 unless --force is passed.
-            WriteAtomic(certPath,  r.CertPem, mode: 0x1A4); // 0644
+            WriteAtomic(certPath,  enrolResponse.CertPem, mode: 0x1A4); // 0644
             WriteAtomic(caPath,    caChain,   mode: 0x1A4); // 0644
             WriteAtomic(keyPath,   keyPem,    mode: 0x180); // 0600
 
@@ -200,7 +200,7 @@ public static class EnrolCommand
             toml.AppendLine($"ServerUrl = {TomlString(parsed.ServerUrl)}");
             // The invariant culture keeps the interpolation culture-independent. Guid.ToString()
             // gives the hyphenated 36-character form.
-            toml.AppendLine(CultureInfo.InvariantCulture, $"AgentId   = {TomlString(r.AgentId.ToString())}");
+            toml.AppendLine(CultureInfo.InvariantCulture, $"AgentId   = {TomlString(enrolResponse.AgentId.ToString())}");
             toml.AppendLine($"CertPath  = {TomlString(certPath)}");
             toml.AppendLine($"KeyPath   = {TomlString(keyPath)}");
             toml.AppendLine($"CaPath    = {TomlString(caPath)}");
@@ -215,8 +215,8 @@ public static class EnrolCommand
             return 4;
         }
 
-        outw.WriteLine($"Enrolled as agent {r.AgentId}.");
-        outw.WriteLine($"  cert valid until: {r.CertNotAfterUtc:O}");
+        outw.WriteLine($"Enrolled as agent {enrolResponse.AgentId}.");
+        outw.WriteLine($"  cert valid until: {enrolResponse.CertNotAfterUtc:O}");
         outw.WriteLine($"  config written to: {configDir}");
         outw.WriteLine();
         // The next-step line depends on the OS. Windows runs the agent as a
