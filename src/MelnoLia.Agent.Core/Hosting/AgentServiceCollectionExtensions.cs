@@ -40,10 +40,7 @@ public static class AgentServiceCollectionExtensions
     public static IServiceCollection AddDiscoveredPlugins(this IServiceCollection services, string pluginDirectory)
     {
         services.AddSingleton(sp =>
-        {
-            var loader = new PluginLoader(sp.GetRequiredService<ILoggerFactory>().CreateLogger<PluginLoader>());
-            return loader;
-        });
+            new PluginLoader(sp.GetRequiredService<ILoggerFactory>().CreateLogger<PluginLoader>()));
         // Plugin discovery runs once, when this singleton is first resolved; its result is reused
         // after that.
         services.AddSingleton(sp =>
