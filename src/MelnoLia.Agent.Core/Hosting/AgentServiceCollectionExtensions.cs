@@ -56,7 +56,7 @@ public static class AgentServiceCollectionExtensions
         IConfiguration configuration)
     {
         // Binds the "Services" configuration section.
-        services.Configure<ServicesConfigOptions>(options => configuration.GetSection("Services").Bind(options));
+        services.Configure<ServicesConfigOptions>(options => configuration.GetSection(ServicesConfigOptions.SectionName).Bind(options));
         services.AddSingleton<IConfiguredServiceLoader, ConfiguredServiceLoader>();
         return services;
     }
