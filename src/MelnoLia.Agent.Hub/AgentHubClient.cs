@@ -51,18 +51,18 @@ public sealed class AgentHubClient : IHostedService, IAsyncDisposable
     private CapabilityReadvertiser? _readvertiser;
     private StartupAdvertiser? _startupAdvertiser;
     private bool _disposed;
-    // W6 v0.3.0 PR4 - panel-driven self-update + break-glass.
+    // Panel-driven self-update + break-glass.
     private readonly AgentUpdateResultReporter _updateResults;
     private readonly MelnoLia.Agent.Core.Hosting.AgentUpdatePaths _updatePaths =
         MelnoLia.Agent.Core.Hosting.AgentUpdatePaths.Default;
 
     /// <summary>
-    /// QA-preflight gate #3 watchdog state. Started in <see cref="StartAsync"/> when
+    /// Watchdog state. Started in <see cref="StartAsync"/> when
     /// <see cref="AgentHubOptions.WatchdogThreshold"/> is positive (0 disables).
     /// </summary>
     private HubConnectionWatchdog? _watchdog;
 
-    /// <summary>Single-flight gate around <see cref="ForceReconnectAsync"/> (QA-preflight gate #3).</summary>
+    /// <summary>Single-flight gate around <see cref="ForceReconnectAsync"/>.</summary>
     private readonly ForceReconnectGate _forceGate = new();
 
     // Single-flight guard for network report sends, plus the last observed public IP so
@@ -513,7 +513,7 @@ public sealed class AgentHubClient : IHostedService, IAsyncDisposable
                     // ClientCertificates may be null when this runs, so the collection is created
                     // before adding to it.
                     ws.ClientCertificates ??= new X509CertificateCollection();
-                    ws.ClientCertificates.Add(clientCert);      // SEC-05 #ZTI-005
+                    ws.ClientCertificates.Add(clientCert);
                     // Dead-connection liveness.
                     ws.KeepAliveInterval = TimeSpan.FromSeconds(ClientWebSocketKeepAliveSeconds);
                     ws.KeepAliveTimeout = TimeSpan.FromSeconds(ClientWebSocketKeepAliveTimeoutSeconds);
@@ -667,7 +667,7 @@ public sealed class AgentHubClient : IHostedService, IAsyncDisposable
         }
     }
 
-    /// <summary>Self-update result delivery (TOR-RQ-031). Best effort; never fails the caller.</summary>
+    /// <summary>Self-update result delivery. Best effort; never fails the caller.</summary>
     private async Task DeliverUpdateResultAsync(CancellationToken ct)
     {
         try

@@ -73,7 +73,7 @@ public static class BreakGlassServiceCollectionExtensions
                 hubOpts.AgentId,
                 isHubConnected: () => hub.IsHubConnected,
                 forceReconnectAsync: hub.ForceReconnectAsync,
-                requestRestart: lifetime.StopApplication,   // `restart` = stop-and-let-the-service-manager-restart (accepted v1)
+                requestRestart: lifetime.StopApplication,   // `restart` = stop-and-let-the-service-manager-restart
                 replySign: signer.SignBase64,
                 clock: TimeProvider.System,
                 logger: factory.CreateLogger<BreakGlassService>());
