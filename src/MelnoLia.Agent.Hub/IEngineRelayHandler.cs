@@ -3,7 +3,7 @@ using MelnoLia.Agent.Abstractions;
 namespace MelnoLia.Agent.Hub;
 
 /// <summary>
-/// Loopback-only primitive for the skill-owned local engine lane (ADR-0033 §D8):
+/// Loopback-only primitive for the skill-owned local engine lane:
 /// Core forwards a generic, fail-closed operation to the agent-container control
 /// plane and mirrors its byte-identical reply and status. No privilege path: the
 /// hub refused the op before this ever runs.

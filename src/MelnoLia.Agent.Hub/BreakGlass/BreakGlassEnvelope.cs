@@ -10,7 +10,7 @@ namespace MelnoLia.Agent.Hub.BreakGlass;
 /// signature covers these bytes. Keep these methods as the single definition.
 ///
 /// The signature covers the SAFE subset, never the raw mesh content: an
-/// attacker-forgeable transport cannot be a command authority (ADR-0005).
+/// attacker-forgeable transport cannot be a command authority.
 /// </summary>
 public static class BreakGlassEnvelope
 {

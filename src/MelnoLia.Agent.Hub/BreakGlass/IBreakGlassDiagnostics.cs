@@ -10,7 +10,7 @@ public sealed record BreakGlassStatus(
 
 /// <summary>
 /// Read-only diagnostics sources for break-glass `status`/`diagnostics` commands.
-/// No execution surface — every source here is observe-only (ADR-0005).
+/// No execution surface — every source here is observe-only.
 /// </summary>
 public interface IBreakGlassDiagnostics
 {

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace MelnoLia.Agent.Hub.BreakGlass;
 
 /// <summary>
-/// The panel's break-glass public key (ADR-0005, protocol v1). The key is the
+/// The panel's break-glass public key (protocol v1). The key is the
 /// AUTHORIZATION (fail-closed); the fingerprint inside the file is an integrity
 /// check (corruption/stale file), not the authorization itself.
 /// </summary>

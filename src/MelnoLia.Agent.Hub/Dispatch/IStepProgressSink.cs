@@ -4,7 +4,7 @@ namespace MelnoLia.Agent.Hub.Dispatch;
 /// Slice of the hub connection that package execution needs to emit job events.
 /// Kept deliberately narrow (only the two streaming primitives, no Start/Complete —
 /// the runtime owns the job lifecycle). Implemented by AgentHubClient; tests swap
-/// in a fake. See design.md §D3.
+/// in a fake.
 /// </summary>
 internal interface IStepProgressSink
 {
