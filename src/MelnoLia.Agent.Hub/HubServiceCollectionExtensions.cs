@@ -18,7 +18,7 @@ public static class HubServiceCollectionExtensions
         this IServiceCollection services,
         IConfiguration configuration)
     {
-        services.AddOptions<AgentHubOptions>().Bind(configuration.GetSection("Hub"));
+        services.AddOptions<AgentHubOptions>().Bind(configuration.GetSection(AgentHubOptions.SectionName));
 
         // Host + workload detection.
         services.AddSingleton<HostServiceDetector>();
