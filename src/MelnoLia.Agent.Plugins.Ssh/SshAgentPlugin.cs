@@ -16,7 +16,7 @@ public sealed class SshAgentPlugin : IAgentPlugin
 
     public IReadOnlyCollection<ICapability> Capabilities { get; } = new[]
     {
-        new Capability("ssh.exec", "Execute non-interactive shell commands over SSH.")
+        new Capability(SshExecJobHandler.Capability, "Execute non-interactive shell commands over SSH.")
     };
 
     public SshAgentPlugin(
