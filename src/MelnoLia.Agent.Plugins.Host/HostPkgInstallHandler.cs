@@ -29,7 +29,7 @@ internal sealed class HostPkgInstallHandler : HostHandlerBase
     {
         try
         {
-            var input = DeserializeOrThrow<InstallInput>(envelope.Body)!;
+            var input = DeserializeOrThrow<InstallInput>(envelope.Body);
             if (input.Packages is null || input.Packages.Length == 0)
             {
                 return JobResult.Fail("packages required");

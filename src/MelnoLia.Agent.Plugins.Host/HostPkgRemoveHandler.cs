@@ -28,7 +28,7 @@ internal sealed class HostPkgRemoveHandler : HostHandlerBase
     {
         try
         {
-            var input = DeserializeOrThrow<RemoveInput>(envelope.Body)!;
+            var input = DeserializeOrThrow<RemoveInput>(envelope.Body);
             if (input.Packages is null || input.Packages.Length == 0)
             {
                 return JobResult.Fail("packages required");

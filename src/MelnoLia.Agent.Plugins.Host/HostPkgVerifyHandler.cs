@@ -27,7 +27,7 @@ internal sealed class HostPkgVerifyHandler : HostHandlerBase
     {
         try
         {
-            var input = DeserializeOrThrow<VerifyInput>(envelope.Body)!;
+            var input = DeserializeOrThrow<VerifyInput>(envelope.Body);
             if (input.Packages is null || input.Packages.Length == 0)
             {
                 return JobResult.Fail("packages required");
