@@ -47,7 +47,7 @@ internal class HostFileService
         // already in place.
         if (owner is not null || group is not null)
         {
-            // v1: no shared chown wrapper. Implementers chain separately or run
+            // No shared chown wrapper. Implementers chain separately or run
             // the consumer as the right uid.
             if (!OperatingSystem.IsWindows())
             {
