@@ -97,7 +97,7 @@ public sealed partial class AgentUpdateJobHandler : IJobHandler
                 await Task.Delay(_poll).ConfigureAwait(false);
             // The "O" round-trip format keeps the UTC offset and sub-second precision in the
             // timestamp.
-            var json = JsonSerializer.Serialize(new UpdateRequest<string, Guid, string>(version, requestId, _time.GetUtcNow().ToString("O")));
+            var json = JsonSerializer.Serialize(new UpdateRequest(version, requestId, _time.GetUtcNow().ToString("O")));
             // Writing to a sibling temp file and then moving it means the helper never reads a
             // half-written request. A newer request replaces an older one that is still pending.
             var tmp = _paths.RequestFile + ".tmp";

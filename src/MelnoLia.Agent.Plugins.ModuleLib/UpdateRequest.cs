@@ -6,7 +6,7 @@ namespace MelnoLia.Agent.Plugins.ModuleLib;
 /// The self-update helper's request file: <c>{"version","requestId","requestedAt"}</c>. The
 /// helper reads these exact camelCase names, and its result file echoes <c>requestId</c>.
 /// </summary>
-public sealed record UpdateRequest<TVersion, TRequestId, TRequestedAt>(
-    [property: JsonPropertyName("version")] TVersion Version,
-    [property: JsonPropertyName("requestId")] TRequestId RequestId,
-    [property: JsonPropertyName("requestedAt")] TRequestedAt RequestedAt);
+public sealed record UpdateRequest(
+    [property: JsonPropertyName("version")] string Version,
+    [property: JsonPropertyName("requestId")] Guid RequestId,
+    [property: JsonPropertyName("requestedAt")] string RequestedAt);
