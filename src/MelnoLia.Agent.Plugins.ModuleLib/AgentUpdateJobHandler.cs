@@ -116,7 +116,7 @@ public sealed partial class AgentUpdateJobHandler : IJobHandler
 
     private static bool Same(string a, string b)
     {
-        static long[] P(string v)
+        static long[] Components(string v)
         {
             // CORE only: a prerelease/build suffix like "-release.3" must
             // not survive into a dotted number where it reads as a 4th
@@ -126,8 +126,8 @@ public sealed partial class AgentUpdateJobHandler : IJobHandler
             // A group that does not parse counts as 0, so "1.x" compares as "1.0".
             return core.Split('.').Select(t => long.TryParse(t, out var n) ? n : 0L).ToArray();
         }
-        var va = P(a);
-        var vb = P(b);
+        var va = Components(a);
+        var vb = Components(b);
         for (var i = 0; i < Math.Max(va.Length, vb.Length); i++)
             if ((i < va.Length ? va[i] : 0) != (i < vb.Length ? vb[i] : 0))
                 return false;
