@@ -97,7 +97,7 @@ public sealed partial class AgentUpdateJobHandler : IJobHandler
                 await Task.Delay(_poll).ConfigureAwait(false);
             // The "O" round-trip format keeps the UTC offset and sub-second precision in the
             // timestamp.
-            var json = JsonSerializer.Serialize(new UpdateRequest<string, Guid, string>(version, requestId, _time.GetUtcNow().ToString("O")));
+            var json = JsonSerializer.Serialize(new UpdateRequest(version, requestId, _time.GetUtcNow().ToString("O")));
             // Writing to a sibling temp file and then moving it means the helper never reads a
             // half-written request. A newer request replaces an older one that is still pending.
             var tmp = _paths.RequestFile + ".tmp";
@@ -116,7 +116,7 @@ public sealed partial class AgentUpdateJobHandler : IJobHandler
 
     private static bool Same(string a, string b)
     {
-        static long[] P(string v)
+        static long[] Components(string v)
         {
             // CORE only: a prerelease/build suffix like "-release.3" must
             // not survive into a dotted number where it reads as a 4th
@@ -126,8 +126,8 @@ public sealed partial class AgentUpdateJobHandler : IJobHandler
             // A group that does not parse counts as 0, so "1.x" compares as "1.0".
             return core.Split('.').Select(t => long.TryParse(t, out var n) ? n : 0L).ToArray();
         }
-        var va = P(a);
-        var vb = P(b);
+        var va = Components(a);
+        var vb = Components(b);
         for (var i = 0; i < Math.Max(va.Length, vb.Length); i++)
             if ((i < va.Length ? va[i] : 0) != (i < vb.Length ? vb[i] : 0))
                 return false;
