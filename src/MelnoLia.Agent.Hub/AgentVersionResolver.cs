@@ -14,7 +14,7 @@ public static class AgentVersionResolver
     private static readonly Regex Numeric = new(@"^\d+\.\d+\.\d+", RegexOptions.Compiled);
 
     /// <summary>
-    /// Precedence: an explicit Hub:ClientVersion override, then the
+    /// Precedence: an explicit Hub:AgentVersion override, then the
     /// informational version the build pipeline bakes in, then the assembly
     /// version. Strings without a numeric release prefix normalize to null and
     /// fall through; anything with no usable value reports 0.0.0.

@@ -99,7 +99,7 @@ public static class HubServiceCollectionExtensions
 
         // Hub client. Registered twice intentionally:
         //   - As a singleton so the dispatcher + capability builder can inject it.
-        //   - As an IHostedService instance *bound to that same singleton* so ConnectAsync runs once
+        //   - As an IHostedService instance *bound to that same singleton* so StartAsync runs once
         //     during host startup instead of lazily on first dispatcher injection.
         services.AddSingleton<AgentHubClient>();
         services.AddHostedService(sp => sp.GetRequiredService<AgentHubClient>());

@@ -3,7 +3,7 @@ namespace MelnoLia.Agent.Hub.Dispatch;
 /// <summary>
 /// Slice of the hub connection that package execution needs to emit job events.
 /// Kept deliberately narrow (only the two streaming primitives, no Start/Complete —
-/// the runtime owns the job lifecycle). Implemented by AgentHubClient; tests swap
+/// the runtime owns the job lifecycle). Implemented by HubConnectionStepProgressSink; tests swap
 /// in a fake.
 /// </summary>
 internal interface IStepProgressSink
