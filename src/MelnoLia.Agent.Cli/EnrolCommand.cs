@@ -13,7 +13,7 @@ namespace MelnoLia.Agent.Cli;
 /// <summary>
 /// Implements <c>melnolia-agent enrol --server &lt;url&gt; --token &lt;X&gt;</c>.
 ///
-/// Two-phase enrolment per RFC 0002 §8.4 + Appendix E:
+/// Two-phase enrolment:
 ///   1. Generate a P-256 keypair locally + a CSR with <c>CN=agent</c>.
 ///   2. POST <c>{ token, csrPem, hostname, platform, version }</c> to
 ///      <c>&lt;serverUrl&gt;/api/networkops/agents/enrol</c> (anonymous endpoint;
